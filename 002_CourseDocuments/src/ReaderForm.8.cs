@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Text.Json;
+using System.Windows.Forms;
+using System.Threading.Tasks;
+
+namespace CourseDocuments;
+internal sealed partial class ReaderForm : Form
+{
+ private sealed class CachedLambdas
+ {
+  public static readonly CachedLambdas Instance = new();
+  public static Func<TreeNode,bool> NodePredicate;
+  public static Func<TreeNode,string> NodeText;
+  public static Func<DirectoryItem,int> DirectoryCount;
+  public static Func<TreeNode,IEnumerable<TreeNode>> NodeExpansion;
+  public static Func<TreeNode,object> NodeObject;
+  public static Func<JsonElement,int> JsonInteger;
+  public static Func<JsonElement,double> JsonNumber;
+  public static Func<ReaderRemoteObservation,(string,string,string)> ObservationTuple;
+  public static Func<ReaderRemoteObservation,string> ObservationText;
+  public static Func<TreeNode,au<string,string,int>> NodeTuple;
+  public static Func<SavedReaderAccount,ay<string,string,bool>> AccountTuple;
+  public static Func<TreeNode,IEnumerable<TreeNode>> SecondNodeExpansion;
+  public static Func<TreeNode,object> SecondNodeObject;
+  public static Func<double,bool> NumberPredicate;
+  public static Func<(string,string),object> PairProjection;
+  public static Func<(string,string),object> SecondPairProjection;
+  public static Func<LearningMark,string> MarkText;
+  public static Func<LearningMark,int> MarkInteger;
+  public static Func<LearningMark,double> MarkNumber;
+  public static Func<LearningMark,LearningOverlay> MarkOverlay;
+  public static Func<LearningOverlay,bool> OverlayPredicate;
+  public static Func<LearningOverlay,LearningOverlay> OverlayProjection;
+  public static Func<LearningMark,bool> MarkPredicate;
+  public static Func<(string,string),object> ThirdPairProjection;
+  public static Func<LearningMark,double> SecondMarkNumber;
+  public static Func<LearningMark,string> SecondMarkText;
+  public static Func<ReaderRemoteObservation,bool> ObservationPredicate;
+  internal bool IsCollapsed(TreeNode n){return!n.IsExpanded;}
+  internal string CourseIdOf(TreeNode n){return(n.Tag as DirectoryItem)?.CourseId;}
+  internal int FileCountOf(DirectoryItem d){return d.Files.Count;}
+  internal IEnumerable<TreeNode> WithChildren(TreeNode t){return new[]{t}.Concat(t.Nodes.Cast<TreeNode>());}
+  internal object? TagOf(TreeNode t){return t.Tag;}
+ }
+ private sealed class JsonIdMatch
+ {
+  public JsonElement element;
+  /// <summary>
+  /// Ids are compared after reading the JSON "id" through DesktopString with a limit of 64.
+  /// </summary>
+  internal bool MatchesDocument(DocumentItem d){return d.Id==DesktopString(element,"id",64);}
+  internal bool MatchesMark(LearningMark m){return m.Id==DesktopString(element,"id",64);}
+  internal bool MatchesMarkSecond(LearningMark m){return m.Id==DesktopString(element,"id",64);}
+  internal bool MatchesMarkThird(LearningMark m){return m.Id==DesktopString(element,"id",64);}
+  internal bool MatchesMarkFourth(LearningMark m){return m.Id==DesktopString(element,"id",64);}
+  internal bool MatchesMarkFifth(LearningMark m){return m.Id==DesktopString(element,"id",64);}
+ }
+ private sealed class MarkContext
+ {
+  public string course,category,color;
+  public LearningMark old;
+  /// <summary>
+  /// A directory matches only when both course and category equal the captured values.
+  /// </summary>
+  internal bool MatchesDirectory(DirectoryItem d){return d.CourseId==course&&d.CategoryId==category;}
+  internal bool MatchesColor((string Color,string Name) v){return v.Color==color;}
+  internal bool MatchesOldDocument(DocumentItem d){return d.Id==old.DocumentId;}
+ }
+ private sealed class MarkDrawerHandlers
+ {
+  public ReaderForm form;
+  public Panel body;
+  internal void CloseDrawer(object? a,EventArgs b)
+  {
+   // Closing is abandoned when the user declines to discard unsaved note edits, leaving the editor
+   // and drawer open.
+   if(!form.ConfirmDiscardLearning()){return;}
+   // Clearing the editor id re-enables selection and activation handling, which both return early
+   // while it is set.
+   form.editorDocumentId=null;
+   form.noteEditor.Visible=false;
+   form.learningDrawer.Visible=false;
+   form.ShowMarkDetails();
+  }
+  internal void PaintMarkCell(object? a,DataGridViewCellPaintingEventArgs e)
+  {
+   // Only body cells of the first column get the colour bar; header rows (index -1) and other
+   // columns keep default painting.
+   if(e.RowIndex<0||e.ColumnIndex!=0){return;}
+   // Default painting runs first so the bar is drawn on top of the background and text, then
+   // Handled stops the grid painting over it.
+   e.Paint(e.ClipBounds,DataGridViewPaintParts.All);
+   if(form.markList.Rows[e.RowIndex].Tag is LearningMark m)
+   {
+    using var brush=new SolidBrush(ReaderForm.MarkColor(m.Color));
+    // A 3-pixel bar inset 2 from the left and 10 from top and bottom; on short rows the height
+    // never drops below 8.
+    e.Graphics.FillRectangle(brush,e.CellBounds.X+2,e.CellBounds.Y+10,3,Math.Max(8,e.CellBounds.Height-20));
+   }
+   e.Handled=true;
+  }
+  /// <summary>
+  /// Index 0 of the colour list is not a usable choice, so saving stays disabled until another
+  /// entry is picked.
+  /// </summary>
+  internal void NoteColorChanged(object? a,EventArgs b){form.saveNote.Enabled=form.noteColor.SelectedIndex>0;}
+  internal void FirstFilterChanged(object? a,EventArgs b){form.PopulateLearningMarks();}
+  internal void SecondFilterChanged(object? a,EventArgs b){form.PopulateLearningMarks();}
+  internal void ThirdFilterChanged(object? a,EventArgs b){form.PopulateLearningMarks();}
+  /// <summary>
+  /// Drawer width is 45% of the body, clamped between MarkUiSize(300) and MarkUiSize(380); an
+  /// 800-pixel body gives 360 before scaling, so the max/min order keeps the upper bound winning
+  /// when the floor exceeds it.
+  /// </summary>
+  internal void BodyResized(object? a,EventArgs b){form.learningDrawer.Width=Math.Min(form.MarkUiSize(380),Math.Max(form.MarkUiSize(300),(int)(body.ClientSize.Width*.45)));form.RefreshMarkDrawerLayout();}
+  internal void DrawerResized(object? a,EventArgs b){form.RefreshMarkDrawerLayout();}
+  internal void MarkSelectionChanged(object? a,EventArgs b)
+  {
+   // Selection events raised while the list is being repopulated, or while a note editor is open,
+   // must not change the selected mark or the details pane would swap under the editor.
+   if(form.populatingLearningMarks||form.editorDocumentId!=null){return;}
+   form.selectedLearningMark=form.markList.SelectedRows.Count>0?form.markList.SelectedRows[0].Tag as LearningMark:null;
+   form.ShowMarkDetails();
+  }
+  internal async void MarkCellActivated(object? a,DataGridViewCellEventArgs e)
+  {
+   // Header activations and activations during editing are ignored.
+   if(e.RowIndex<0||form.editorDocumentId!=null){return;}
+   form.selectedLearningMark=form.markList.Rows[e.RowIndex].Tag as LearningMark;
+   form.ShowMarkDetails();
+   await form.LearningAction(()=>form.JumpToMark(form.selectedLearningMark));
+  }
+  internal async void MarkListKeyDown(object? a,KeyEventArgs e)
+  {
+   if(e.KeyCode!=Keys.Enter){return;}
+   // Enter is consumed here so the grid does not also move to the next row.
+   e.Handled=e.SuppressKeyPress=true;
+   form.selectedLearningMark=form.markList.CurrentRow?.Tag as LearningMark;
+   form.ShowMarkDetails();
+   await form.LearningAction(()=>form.JumpToMark(form.selectedLearningMark));
+  }
+  internal async void SaveNoteClicked(object? a,EventArgs b)
+  {
+   await form.LearningAction(form.SaveNoteEditor);
+  }
+  internal void CancelNoteClicked(object? a,EventArgs b)
+  {
+   if(!form.ConfirmDiscardLearning()){return;}
+   form.editorDocumentId=null;
+   form.noteEditor.Visible=false;
+   form.ShowMarkDetails();
+  }
+  internal void EditClicked(object? a,EventArgs b)
+  {
+   if(form.selectedLearningMark==null||!form.ConfirmDiscardLearning()){return;}
+   form.BeginNoteEditor(form.selectedLearningMark,null);
+  }
+  internal async void JumpClicked(object? a,EventArgs b)
+  {
+   await form.LearningAction(()=>form.JumpToMark(form.selectedLearningMark));
+  }
+  internal async Task RelocateSelectedMark()
+  {
+   // Only an existing, readable mark can be relocated.
+   if(form.selectedLearningMark is not {} m||!m.CanRead){return;}
+   var target=form.readableDocuments.FirstOrDefault(d=>d.Id==m.DocumentId);
+   // If the mark's document is not in the current list, documents are reloaded once before giving
+   // up silently.
+   if(target==null)
+   {
+    await form.LoadDocuments();
+    target=form.readableDocuments.FirstOrDefault(d=>d.Id==m.DocumentId);
+   }
+   if(target==null){return;}
+   await form.OpenDocument(target);
+   // The relocation id is set after the document opens so the selection that follows applies to
+   // this mark.
+   form.relocatingId=m.Id;
+   await form.BeginNoteSelection(true);
+  }
+  internal async void RelocateClicked(object? a,EventArgs b)
+  {
+   await form.LearningAction(RelocateSelectedMark);
+  }
+  internal async void DeleteClicked(object? a,EventArgs b)
+  {
+   await form.LearningAction(DeleteSelectedMark);
+  }
+  internal async Task DeleteSelectedMark()
+  {
+   if(form.selectedLearningMark is not {} m){return;}
+   // Deletion needs an explicit Yes; any other answer leaves the mark untouched.
+   if(System.Windows.Forms.MessageBox.Show(form,"删除这条私人标记？","删除标记",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)
+   {
+    return;
+   }
+   await form.DeleteLearningMark(m);
+  }
+ }
+ private sealed class ColorMatch
+ {
+  public string color;
+  internal bool Matches((string Color,string Name) v){return v.Color==color;}
+ }
+ private sealed class LoginLayout
+ {
+  public CheckBox connection;
+  public FlowLayoutPanel loginCard;
+  public ReaderForm form;
+  /// <summary>
+  /// The server field is shown only while the connection option is checked.
+  /// </summary>
+  internal void ConnectionToggled(object? a,EventArgs b){form.server.Visible=connection.Checked;}
+  /// <summary>
+  /// The card is centred in the login panel but clamped at 0 so it never moves past the top-left
+  /// edge when the panel is smaller than the card.
+  /// </summary>
+  internal void CenterLoginCard(object? a,EventArgs b){loginCard.Location=new(Math.Max(0,(form.loginPanel.Width-loginCard.Width)/2),Math.Max(0,(form.loginPanel.Height-loginCard.Height)/2));}
+ }
+ private partial struct DiagnosticReportStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine{public int state;public System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder;public ReaderForm form;private System.Runtime.CompilerServices.TaskAwaiter<ReaderDiagnosticReport> reportAwaiter;}
+}
