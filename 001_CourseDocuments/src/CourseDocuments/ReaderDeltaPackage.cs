@@ -32,7 +32,7 @@ internal static class ReaderDeltaPackage
     foreach(var op in recipe.operations)
     {
      token.ThrowIfCancellationRequested();Stream? entryStream=null;
-     Stream input=op.sourceOffset.HasValue?(before.Position=op.sourceOffset.Value,before):(entryStream=zip.GetEntry(op.entry!)!.Open());
+     Stream input;if(op.sourceOffset is long offset){before.Position=offset;input=before;}else input=entryStream=zip.GetEntry(op.entry!)!.Open();
      try
      {
       using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);var left=op.size;

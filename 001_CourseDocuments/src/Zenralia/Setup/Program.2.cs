@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using CourseDocuments;
 using Microsoft.Win32;
-using Zenralia.LocalHost;
 
 namespace Zenralia.Setup;
 internal static class Program
