@@ -6,8 +6,6 @@ namespace CourseDocuments;
 
 sealed partial class ReaderForm : WinForms.Form
 {
-    [StructLayout(LayoutKind.Sequential)] private struct LastInputInfo { public uint Size; public uint Time; }
-
     private async Task PollHtml()
     {
         // The pollingHtml flag keeps timer ticks from overlapping a poll that is still awaiting
@@ -160,7 +158,7 @@ sealed partial class ReaderForm : WinForms.Form
         // Ancestor flag 3 resolves the foreground window to its root owner, so focus inside the
         // WebView still counts as this form.
         bool focused=foreground!=nint.Zero&&IsHandleCreated&&GetAncestor(foreground,3u)==Handle;
-        // Observe returning false means the idle limit was reached; the session is expired and
+        // Observe returning true means the idle limit was reached; the session is expired and
         // false is returned.
         if(!readerIdle.Observe(Environment.TickCount64,LastInputTick(),focused))
         {

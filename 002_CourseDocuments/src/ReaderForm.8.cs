@@ -9,42 +9,6 @@ using System.Threading.Tasks;
 namespace CourseDocuments;
 internal sealed partial class ReaderForm : Form
 {
- private sealed class CachedLambdas
- {
-  public static readonly CachedLambdas Instance = new();
-  public static Func<TreeNode,bool> NodePredicate;
-  public static Func<TreeNode,string> NodeText;
-  public static Func<DirectoryItem,int> DirectoryCount;
-  public static Func<TreeNode,IEnumerable<TreeNode>> NodeExpansion;
-  public static Func<TreeNode,object> NodeObject;
-  public static Func<JsonElement,int> JsonInteger;
-  public static Func<JsonElement,double> JsonNumber;
-  public static Func<ReaderRemoteObservation,(string,string,string)> ObservationTuple;
-  public static Func<ReaderRemoteObservation,string> ObservationText;
-  public static Func<TreeNode,au<string,string,int>> NodeTuple;
-  public static Func<SavedReaderAccount,ay<string,string,bool>> AccountTuple;
-  public static Func<TreeNode,IEnumerable<TreeNode>> SecondNodeExpansion;
-  public static Func<TreeNode,object> SecondNodeObject;
-  public static Func<double,bool> NumberPredicate;
-  public static Func<(string,string),object> PairProjection;
-  public static Func<(string,string),object> SecondPairProjection;
-  public static Func<LearningMark,string> MarkText;
-  public static Func<LearningMark,int> MarkInteger;
-  public static Func<LearningMark,double> MarkNumber;
-  public static Func<LearningMark,LearningOverlay> MarkOverlay;
-  public static Func<LearningOverlay,bool> OverlayPredicate;
-  public static Func<LearningOverlay,LearningOverlay> OverlayProjection;
-  public static Func<LearningMark,bool> MarkPredicate;
-  public static Func<(string,string),object> ThirdPairProjection;
-  public static Func<LearningMark,double> SecondMarkNumber;
-  public static Func<LearningMark,string> SecondMarkText;
-  public static Func<ReaderRemoteObservation,bool> ObservationPredicate;
-  internal bool IsCollapsed(TreeNode n){return!n.IsExpanded;}
-  internal string CourseIdOf(TreeNode n){return(n.Tag as DirectoryItem)?.CourseId;}
-  internal int FileCountOf(DirectoryItem d){return d.Files.Count;}
-  internal IEnumerable<TreeNode> WithChildren(TreeNode t){return new[]{t}.Concat(t.Nodes.Cast<TreeNode>());}
-  internal object? TagOf(TreeNode t){return t.Tag;}
- }
  private sealed class JsonIdMatch
  {
   public JsonElement element;
@@ -220,5 +184,4 @@ internal sealed partial class ReaderForm : Form
   /// </summary>
   internal void CenterLoginCard(object? a,EventArgs b){loginCard.Location=new(Math.Max(0,(form.loginPanel.Width-loginCard.Width)/2),Math.Max(0,(form.loginPanel.Height-loginCard.Height)/2));}
  }
- private partial struct DiagnosticReportStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine{public int state;public System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder;public ReaderForm form;private System.Runtime.CompilerServices.TaskAwaiter<ReaderDiagnosticReport> reportAwaiter;}
 }

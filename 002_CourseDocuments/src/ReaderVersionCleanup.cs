@@ -122,3 +122,7 @@ internal static class ReaderVersionCleanup
  /// </summary>
  public static void SaveReport(string file,ReaderCleanupResult report,string version){NoLinks(file);Directory.CreateDirectory(Path.GetDirectoryName(file)!);var partial=file+"-"+Guid.NewGuid().ToString("N")+".partial";try{File.WriteAllText(partial,JsonSerializer.Serialize(new{version,savedAt=DateTimeOffset.UtcNow,report}));File.Move(partial,file,true);}finally{if(File.Exists(partial))File.Delete(partial);}}
 }
+/// <summary>
+/// What one AfterStartup pass removed or deferred; properties so SaveReport serialises them.
+/// </summary>
+internal sealed class ReaderCleanupResult{public int DeletedFiles{get;set;}public long DeletedBytes{get;set;}public int DeferredFiles{get;set;}public bool LauncherPromoted{get;set;}public bool Started{get;set;}}
