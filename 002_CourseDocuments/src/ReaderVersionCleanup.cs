@@ -74,16 +74,16 @@ internal static class ReaderVersionCleanup
   if(!(release.deltas?.Length>0)||release.version!=version||Version.Parse(release.version)<=Version.Parse(baseline.version))return null;ReaderUpdatePackage.ValidateInstalled(own,release,key);
   // The installer copied into the new folder must be byte-identical to the current uninstaller,
   // otherwise promotion stops.
-  var previous=Child(Child(pool,Id(baseline)),"ZenraliaReaderSetup.exe");var currentUninstaller=Child(root,"卸载越造阅读器.exe");if(!File.Exists(previous)||!File.Exists(currentUninstaller))return null;if(Hash(previous)!=Hash(currentUninstaller))return null;using var installer=Lock(pool);
+  var previous=Child(Child(pool,Id(baseline)),"DorvoRa.exe");var currentUninstaller=Child(root,"卸载越造阅读器.exe");if(!File.Exists(previous)||!File.Exists(currentUninstaller))return null;if(Hash(previous)!=Hash(currentUninstaller))return null;using var installer=Lock(pool);
   // The active record must still describe the baseline; a different release means another process
   // already changed it.
   var oldBytes=File.ReadAllBytes(activeFile);using(var old=JsonDocument.Parse(oldBytes)){var oldRelease=ReaderUpdatePackage.VerifyEnvelope(old.RootElement.GetProperty("update"),key);if(oldRelease.release!=baseline.release||oldRelease.mainSha256!=baseline.mainSha256||oldRelease.version!=baseline.version)return null;}
   var destination=Child(pool,Id(release));
   // Files are assembled in a uniquely named staging folder and moved into place only after
   // validation, so a half-built destination never appears under its final name.
-  if(!Directory.Exists(destination)){var staging=destination+"-"+Guid.NewGuid().ToString("N")+".partial";Directory.CreateDirectory(staging);try{foreach(var name in new[]{release.executable,"reader.integrity.json","使用说明.txt","ZenraliaReaderSetup.exe"}){var source=name=="ZenraliaReaderSetup.exe"?previous:Child(own,name);NoLinks(source);var target=Child(staging,name);if(!(OperatingSystem.IsWindows()&&CreateHardLink(target,source,IntPtr.Zero)))File.Copy(source,target);}ReaderUpdatePackage.ValidateInstalled(staging,release,key);Directory.Move(staging,destination);}finally{if(Directory.Exists(staging)){foreach(var file in Directory.EnumerateFiles(staging)){NoLinks(file);File.Delete(file);}Directory.Delete(staging,false);}}}
+  if(!Directory.Exists(destination)){var staging=destination+"-"+Guid.NewGuid().ToString("N")+".partial";Directory.CreateDirectory(staging);try{foreach(var name in new[]{release.executable,"reader.integrity.json","使用说明.txt","DorvoRa.exe"}){var source=name=="DorvoRa.exe"?previous:Child(own,name);NoLinks(source);var target=Child(staging,name);if(!(OperatingSystem.IsWindows()&&CreateHardLink(target,source,IntPtr.Zero)))File.Copy(source,target);}ReaderUpdatePackage.ValidateInstalled(staging,release,key);Directory.Move(staging,destination);}finally{if(Directory.Exists(staging)){foreach(var file in Directory.EnumerateFiles(staging)){NoLinks(file);File.Delete(file);}Directory.Delete(staging,false);}}}
   // Revalidated because the destination may already have existed from an earlier run.
-  ReaderUpdatePackage.ValidateInstalled(destination,release,key);if(Hash(Child(destination,"ZenraliaReaderSetup.exe"))!=Hash(currentUninstaller))return null;
+  ReaderUpdatePackage.ValidateInstalled(destination,release,key);if(Hash(Child(destination,"DorvoRa.exe"))!=Hash(currentUninstaller))return null;
   var updated=System.Text.Json.Nodes.JsonNode.Parse(oldBytes)!.AsObject();updated["update"]=System.Text.Json.Nodes.JsonNode.Parse(final.RootElement.GetRawText());updated["launcherPromoted"]=true;updated["version"]=release.version;updated["release"]=release.release;updated["filename"]=release.filename;updated["size"]=release.size;updated["sha256"]=release.sha256;
   // active.json is replaced only if it is unchanged since it was read, keeping a concurrent
   // writer's update from being overwritten.

@@ -106,7 +106,7 @@ internal static class ReaderJourney {
       foreach (var group in all.GroupBy(e => e.journeyId).OrderByDescending(g => g.Key == Id).Where(g => !defer.TryGetValue(g.Key, out var at) || at <= DateTimeOffset.UtcNow).Take(8)) {
         if (defer.TryGetValue(group.Key, out var at) && at > DateTimeOffset.UtcNow) continue;
         var batch = group.Take(12).ToArray();
-        object payload = new { journeyId = group.Key, events = batch.Select(e => new { e.id, e.stage, e.code, e.version, e.release }).ToArray() };
+        object payload = new { journeyId = group.Key, receipts = batch.Select(e => new { e.id, e.stage, e.code, e.version, e.release }).ToArray() };
         byte[]? result = null;
         try {
           if (group.Key == Id && signed is not null) {
