@@ -343,7 +343,7 @@ public sealed partial class VaultServer : IDisposable
                 throw Refuse(400, "页面宽度无效。");
             width = Math.Min(width, pixels);
         }
-        string tag = "\"" + VaultKey.Sha256(Encoding.UTF8.GetBytes($"{document.Id}:{document.Version}:{page}:{width}")).Substring(0, 32) + "\"";
+        string tag = "\"" + VaultKey.Sha256(Encoding.UTF8.GetBytes($"{document.Id}:{document.Version}:{page}:{width}")) + "\"";
         if (cachedTag == tag) return new(304, Array.Empty<byte>(), Tag: tag);
         int height = (int)Math.Round(width * (double)size.Height / size.Width);
         using var bitmap = new Bitmap(width, height);
