@@ -191,7 +191,7 @@ public sealed class ReadingTests
 		var chapters = course.GetProperty("chapters").EnumerateArray().ToArray();
 		Assert.True(chapters[0].GetProperty("isRoot").GetBoolean());
 		Assert.Equal(new[] { ("d-intro", 1, 1), ("d-general", 4, 3) }, chapters.SelectMany(c => c.GetProperty("documents").EnumerateArray())
-			.Select(d => (d.GetProperty("id").GetString(), d.GetProperty("pageCount").GetInt32(), d.GetProperty("version").GetInt32())));
+			.Select(d => (d.GetProperty("id").GetString()!, d.GetProperty("pageCount").GetInt32(), d.GetProperty("version").GetInt32())));
 		var guest = vault.Add("guest");
 		await guest.SignIn("guest", "guest-2024");
 		using var both = await guest.Api.Json("/api/reader/coursewares");
