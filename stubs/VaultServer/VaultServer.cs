@@ -138,6 +138,7 @@ public sealed partial class VaultServer : IDisposable
             catch (Refusal refusal) { answer = refusal.Answer; }
             catch (Exception error) when (error is JsonException or KeyNotFoundException or InvalidOperationException or FormatException or ArgumentException)
             { answer = Error(400, "请求格式错误。"); }
+            catch (Exception error) { answer = Error(500, "服务内部错误：" + error.Message); }
             var response = context.Response;
             response.StatusCode = answer.Status;
             response.ContentType = answer.Type;
