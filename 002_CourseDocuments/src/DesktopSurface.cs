@@ -155,3 +155,8 @@ internal sealed class DesktopSurface : WebView2
 }
 
 internal sealed class DeviceIdentityException(string message, Exception inner) : Exception(message, inner);
+
+/// <summary>
+/// A message to the page, serialised by Send as {type, report}.
+/// </summary>
+internal sealed record NativeMessage<T1, T2>(T1 type, T2 report);

@@ -22,7 +22,7 @@ namespace CourseDocuments
 
     internal sealed partial class HtmlDocumentReader : Panel
     {
-        private readonly WebView2 web = new() { Dock = DockStyle.Fill, DefaultBackgroundColor = WebReaderColor([243, 244, 246, 255]), Visible = false };
+        private readonly WebView2 web = new() { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.FromArgb(243, 244, 246), Visible = false };
         private readonly string profileDirectory = Path.Combine(Path.GetTempPath(), "CourseDocumentReader.WebView2", Guid.NewGuid().ToString("N"));
         private readonly List<Stream> responseStreams = [];
         private CoreWebView2Environment environment;
@@ -317,11 +317,10 @@ namespace CourseDocuments
                 // shut down.
                 ReleaseResponses();
                 // The per-instance profile folder may still be locked by browser processes, so
-                // only IO and access errors are logged and ignored.
+                // only IO and access errors are ignored.
                 try { if (Directory.Exists(profileDirectory)) Directory.Delete(profileDirectory, true); }
                 catch (Exception error) when (error is IOException or UnauthorizedAccessException)
                 {
-                    Diagnostics.Warning("清理阅读临时目录失败", error);
                 }
             }
             base.Dispose(disposing);

@@ -15,7 +15,7 @@ sealed partial class VaultApi : IDisposable
     readonly HttpClient contentClient;
     readonly DeviceIdentity device;
     Uri? serverUri;
-    readonly ReaderAnomalyJournal anomalies = new(Ids.Old("reader-anomalies.dat"));
+    readonly ReaderAnomalyJournal anomalies = new();
     string anomalyTicket = "";
     JsonElement? anomalyPolicy;
     readonly Dictionary<string, string> environmentStates = new(StringComparer.Ordinal);
@@ -33,9 +33,9 @@ sealed partial class VaultApi : IDisposable
     DisplaySnapshot? displaySnapshot;
     int requestTimeoutMs = 10000;
     int contentRequestTimeoutMs = 30000;
-    public string Token { get; private set; } = "";
+    public string Token { get; private set; } = null!;
     public string UserName { get; private set; } = "";
-    readonly ReaderSyncStore sync = new();
+    readonly ReaderSyncStore sync;
     readonly SemaphoreSlim syncGate = new(1, 1);
     readonly Dictionary<string, long> rateDeadlines = new(StringComparer.Ordinal);
     long syncRetryAt;
@@ -52,6 +52,17 @@ sealed partial class VaultApi : IDisposable
     long lastRequestMetricsFlush;
     string policySubject = "";
     public event Action<string>? SessionEnded;
+    /// <summary>
+    /// Starts signed out. Redirects and cookies are off; each request's time limit comes from its
+    /// own CancelAfter, so the clients have none. A null directory keeps the sync store's default.
+    /// </summary>
+    public VaultApi(DeviceIdentity device, string? syncDirectory)
+    {
+        this.device = device;
+        client = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = Timeout.InfiniteTimeSpan };
+        contentClient = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = Timeout.InfiniteTimeSpan };
+        sync = new(syncDirectory);
+    }
     public void SetServer(string address)
     {
         if (!Uri.TryCreate(address.Trim().TrimEnd('/') + "/", UriKind.Absolute, out Uri? parsed) || !string.IsNullOrEmpty(parsed.UserInfo) ||
@@ -63,6 +74,22 @@ sealed partial class VaultApi : IDisposable
             CloseSync();
         }
         serverUri = parsed;
+    }
+    /// <summary>
+    /// The token is read before any await, so a request begun just before logout still carries it.
+    /// A transport failure or time-out becomes status 0 and marks the connection lost; the
+    /// caller's own cancellation and every other exception pass through unchanged.
+    /// </summary>
+    async Task<byte[]> Send(string route, object? value = null, CancellationToken cancellation = default, string? cachedTag = null)
+    {
+        string? token = Token;
+        try { return await SendOnce(route, value, token, cancellation, cachedTag); }
+        catch (Exception error) when (error is HttpRequestException || (error is OperationCanceledException && !cancellation.IsCancellationRequested))
+        {
+            RecordDiagnosticFailure(ReaderDiagnostics.ConnectionFailure(error));
+            Lost(token);
+            throw new VaultRequestException("无法连接阅读服务，请检查网络后重试。", 0);
+        }
     }
     async Task<byte[]> SendOnce(string route, object? value, string? requestToken, CancellationToken cancellation = default, string? cachedTag = null)
     {
@@ -739,7 +766,7 @@ sealed partial class VaultApi : IDisposable
         {
             image = await ReaderRegionalImage.Download(
                 bytes, target, token, cancellation,
-                onDownloaded: (download, decrypt) => RequestMetric(route, token, Guid.NewGuid().ToString("N"), 200,
+                timing: (download, decrypt) => RequestMetric(route, token, Guid.NewGuid().ToString("N"), 200,
                     download + decrypt, bytes.LongLength, "ok", new
                     {
                         encryption = "aes_gcm_edge",
