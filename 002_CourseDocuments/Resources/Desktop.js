@@ -93,7 +93,7 @@
     show('health', loggedIn && h.attention);
     $('healthText').textContent = h.detail;
     show('discardSync', h.failed > 0);
-    $('status').textContent = s.status;
+    $('status').textContent = s.busy && loggedIn ? '正在处理，请稍候。' : s.status;
     if (!loggedIn) renderLogin(); else if (reading) renderReading(); else renderBrowser();
     if (loggedIn) renderNotes();
     if (dialog && dialog.render) dialog.render();
@@ -105,6 +105,7 @@
     if (s.server !== lastServer) { lastServer = s.server; $('server').value = s.server; }
     $('loginMessage').textContent = s.loginMessage;
     $('loginButton').disabled = s.busy || s.security;
+    $('loginButton').textContent = s.busy ? '正在登录…' : '登录';
     show('accountsButton', s.accounts.length > 0);
     $('savedNotice').textContent = s.savedNotice || '';
   }
