@@ -74,7 +74,7 @@ internal static class ReaderCaptureObservation
         // The first call, with no buffer, must report ERROR_INSUFFICIENT_BUFFER (122) and the
         // needed size. Sizes under 4 bytes or over 1 MiB are refused so a bad size can neither
         // underflow the count read nor cause a huge allocation.
-        if (GetExtendedTcpTable(0, ref size, false, Family, TableClass, 0) != 122 || size > 1048576u || size < 4) return false;
+        if (GetExtendedTcpTable(IntPtr.Zero, ref size, false, Family, TableClass, 0) != 122 || size > 1048576u || size < 4) return false;
         var table = Marshal.AllocHGlobal((int)size);
         try
         {

@@ -107,7 +107,7 @@ internal static class ReaderDiagnostics
             // bounded read below.
             if (response.Content.Headers.ContentLength > 4096)
                 return Report("服务响应不匹配", "SERVICE_MISMATCH", "请联系管理员核对阅读服务配置。");
-            await using var input = await response.Content.ReadAsStreamAsync(cancel.Token);
+            using var input = await response.Content.ReadAsStreamAsync(cancel.Token);
             // One byte more than the 4096 limit, so an oversized body is detected without reading
             // all of it.
             var buffer = new byte[4097];
