@@ -105,7 +105,7 @@ internal sealed partial class ReaderForm
         if (!MarkPositionCompatible(mark)) { learningStatus.Text = "阅读方式已更新，旧位置需要核对，请选择「重新定位」。"; return; }
         if (currentId != mark.DocumentId)
         {
-            await LoadDocuments();
+            await LoadCatalog();
             // The mark's document may no longer be readable; refresh so the list reflects that,
             // and stop instead of opening a missing document.
             if (readableDocuments.FirstOrDefault(d => d.Id == mark.DocumentId) is not { } target) { await RefreshLearning(); ShowMarkDetails(); return; }

@@ -156,7 +156,7 @@ internal sealed partial class ReaderForm : Form
         if (api.Token != token || api.NetworkUnavailable) return;
         if (target is null)
         {
-            if (readableDocuments.Count == 0) await LoadDocuments();
+            if (readableDocuments.Count == 0) await LoadCatalog();
             networkSuspended = false;
             message.Text = api.SyncMessage; return;
         }
@@ -229,7 +229,7 @@ internal sealed partial class ReaderForm : Form
         QueueNotePopover(target, target.DocumentId, target.Version, target.Anchor);
     }
 
-    private void QueueNotePopover(LearningMark? mark, string doc, int version, PageAnchor anchor, bool editing = false) { _ = ShowNotePopoverSafe(mark, doc, version, anchor, editing); }
+    private void QueueNotePopover(LearningMark? mark, string doc, int version, PageAnchor anchor, bool editing = false) { _ = OpenNotePopover(mark, doc, version, anchor, editing); }
 
     private async Task ShowNotePopover(LearningMark? mark, string doc, int version, PageAnchor anchor, bool editing)
     {
@@ -241,9 +241,9 @@ internal sealed partial class ReaderForm : Form
         if (notePopupHost == null)
         {
             notePopupHost = new Panel { Visible = false, BackColor = Color.White };
-            notePopupWeb = new DesktopSurface(enforceOwnerActivation: true) { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.White };
+            notePopupWeb = new DesktopSurface(note: true) { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.White };
             notePopupHost.Controls.Add(notePopupWeb); Controls.Add(notePopupHost);
-            notePopupWeb.Command += async command => await NotePopoverCommand(command);
+            notePopupWeb.Command += async command => await HandleNotePopoverCommand(command);
             noteOutsideFilter = new NoteOutsideClickFilter(point =>
             {
                 if (notePopupHost.Visible && !notePopupEditing && !notePopupSaving && !notePopupHost.RectangleToScreen(notePopupHost.ClientRectangle).Contains(point)) _ = CloseNoteAfterOutsideClick(notePopupSession);

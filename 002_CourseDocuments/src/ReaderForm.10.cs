@@ -31,7 +31,7 @@ internal sealed partial class ReaderForm : Form
             switch (action)
             {
                 case "diagnostics":
-                    await CheckReaderConnection();
+                    await RunDiagnosticsAsync();
                     desktop?.Send(new { type = "result", seq, ok = true });
                     break;
                 case "copyDiagnostics":
@@ -210,7 +210,7 @@ internal sealed partial class ReaderForm : Form
                             case "refresh":
                                 await api.FlushPendingLearning(false);
                                 await RefreshLearning();
-                                await LoadDocuments();
+                                await LoadCatalog();
                                 break;
                             case "directory":
                                 var course = DesktopString(request, "courseId", 64);
@@ -218,7 +218,7 @@ internal sealed partial class ReaderForm : Form
                                 // The search covers top-level nodes and their direct children
                                 // only. Both the course id and the owner category must match, and
                                 // a null category matches only directories with no owner.
-                                var directory = documents.Nodes.Cast<TreeNode>().SelectMany(t => new[] { t }.Concat(t.Nodes.Cast<TreeNode>())).Select(t => t.Tag).OfType<DirectoryItem>().FirstOrDefault(d => d.Id == course && d.OwnerId == category) ?? throw new InvalidOperationException("目录不存在，请刷新。");
+                                var directory = documents.Nodes.Cast<TreeNode>().SelectMany(t => new[] { t }.Concat(t.Nodes.Cast<TreeNode>())).Select(t => t.Tag).OfType<DirectoryItem>().FirstOrDefault(d => d.CourseId == course && d.CategoryId == category) ?? throw new InvalidOperationException("目录不存在，请刷新。");
                                 ShowDirectory(directory, false);
                                 break;
                             case "open":
@@ -271,7 +271,7 @@ internal sealed partial class ReaderForm : Form
                             case "saveNote":
                                 if (desktopDoc == null || desktopAnchor == null) throw new InvalidOperationException("笔记位置已失效，请重新选择。");
                                 var color = DesktopString(request, "color", 12);
-                                if (!markColors.Any(item => item.Value == color)) throw new InvalidOperationException("请选择书签颜色。");
+                                if (!markColors.Any(item => item.Key == color)) throw new InvalidOperationException("请选择书签颜色。");
                                 var body = new Dictionary<string, object?>
                                 {
                                     ["kind"] = "note", ["title"] = string.IsNullOrWhiteSpace(DesktopString(request, "title", 120)) ? $"第{desktopAnchor.Page + 1}页笔记" : DesktopString(request, "title", 120),

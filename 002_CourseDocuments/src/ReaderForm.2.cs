@@ -283,7 +283,7 @@ sealed partial class ReaderForm : Form
         refresh.Click += async (_, _) =>
         {
             // Learning data is refreshed before the document list is reloaded.
-            try { await RefreshLearning(); await LoadDocuments(); }
+            try { await RefreshLearning(); await LoadCatalog(); }
             catch (Exception exception) { ClearReading(exception.Message); if (api.Token==null) ShowLogin(exception.Message); }
         };
         // Selections caused only by expanding or collapsing a node are ignored so that toggling a

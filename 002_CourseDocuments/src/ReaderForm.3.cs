@@ -42,9 +42,9 @@ internal sealed partial class ReaderForm : Form
             // state. Any other failure logs the new session out before the error propagates.
             try { EnsureScreenAccess(true); }
             catch (ReaderScreenAccessException)
-                when (screenBlock is ScreenBlock.MultipleDisplays
-                    or ScreenBlock.Protection
-                    or ScreenBlock.VerificationSuspended)
+                when (screenBlock is ReaderScreenBlock.DisplaySharing
+                    or ReaderScreenBlock.CaptureUnavailable
+                    or ReaderScreenBlock.PolicyExpired)
             {
             }
             catch { await api.Logout(); throw; }
@@ -71,7 +71,7 @@ internal sealed partial class ReaderForm : Form
             loginPanel.Visible = false; readerShell.Visible = true;
             AcceptButton = null;
             refresh.Enabled = true; timer.Start();
-            await LoadDocuments();
+            await LoadCatalog();
             message.Text = readableDocuments.Count == 0 ? "暂无已授权课程，请联系教练。" : "选择文件后点击「打开阅读」，或双击文件行。";
             emptyState.Text=message.Text;
         }

@@ -19,7 +19,7 @@ sealed partial class ReaderForm:Form
         htmlReader.Parent?.Controls.Remove(htmlReader);
         desktopViewport.Controls.Add(canvas);desktopViewport.Controls.Add(htmlReader);
         Controls.Add(desktopViewport);desktopViewport.BringToFront();
-        desktop.Command+=async command=>await DesktopCommand(command);
+        desktop.Command+=async command=>await Desktop(command);
         desktopTimer.Tick+=(_,_)=>SyncDesktop();
         // A start failure is shown in the window title. Cleanup runs last and only after the timer
         // and first sync.
@@ -135,7 +135,7 @@ sealed partial class ReaderForm:Form
             sessionAlert=new{id=sessionAlertId,text=sessionAlertText},
             protection=new{id=protectionAlertId,text=protectionAlertText},
             canResume=CurrentReadingResume()!=null,
-            navigation=new{previousId=navigation.Previous?.Id,nextId=navigation.Next?.Id,remaining=navigation.Remaining},
+            navigation=new{previousId=navigation.Previous?.Id,nextId=navigation.Next?.Id,remaining=navigation.Count},
             loggedIn=api.Token!=null&&!loginPanel.Visible,user=api.UserName,appVersion=typeof(ReaderForm).Assembly.GetName().Version?.ToString(3),
             loginMessage=loginMessage.Text,busy=desktopWorking||(!login.Enabled&&!securityBlocked),reading=desktopReading,
             current=currentId,version=currentVersion,ready,pagejump,htmlEnabled=currentId!=null&&htmlReader.Active,
@@ -289,7 +289,7 @@ sealed partial class ReaderForm:Form
             if(checkingSafety||securityBlocked)return;
             checkingSafety=true;
             try{await Task.Run(ReaderHardening.Inspect);}
-            catch(Exception error){if(!IsDisposed)BlockReaderSafety(error as ReaderSafetyException??new ReaderSafetyException("H10"));}
+            catch(Exception error){if(!IsDisposed)BlockReaderSafety(error as ReaderSafetyException??new ReaderSafetyException("H10","安全校验未能完成，请重新启动官方程序包。","INTEGRITY_MANIFEST"));}
             finally{checkingSafety=false;}
         };
         Shown+=(_,_)=>safetyTimer.Start();

@@ -135,7 +135,7 @@ internal sealed partial class ReaderForm : Form
    // up silently.
    if(target==null)
    {
-    await form.LoadDocuments();
+    await form.LoadCatalog();
     target=form.readableDocuments.FirstOrDefault(d=>d.Id==m.DocumentId);
    }
    if(target==null){return;}

@@ -16,7 +16,7 @@ internal sealed partial class ReaderForm : Form
         try
         {
             server.Text = ReaderEndpoint.ResolveSavedServer(server.Text, null);
-            diagnosticReport = await ReaderDiagnostics.Probe(server.Text, api.Token != null, api.DiagnosticFailureCode, api.DiagnosticFailureAt, null, null);
+            diagnosticReport = await ReaderDiagnostics.Probe(server.Text, api.Token != null, api.DiagnosticFailureCode ?? "", api.DiagnosticFailureAt, null, null);
             // The form can close during the awaited probe, so sending is skipped once it is
             // disposed.
             if (!IsDisposed) desktop?.Send(new NativeMessage<string, ReaderDiagnosticReport>("diagnosticsReport", diagnosticReport));
