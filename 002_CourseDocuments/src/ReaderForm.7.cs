@@ -15,48 +15,6 @@ sealed partial class ReaderForm : Form
         notePopupHost?.Dispose();
     }
 
-    async Task NotePopoverCommand(JsonElement c)
-    {
-        var action = DesktopString(c, "action", 16);
-        if (action == "close") { CloseNotePopover(); return; }
-        string document = DesktopString(c, "documentID", 128);
-        string source = DesktopString(c, "sourceKind", 10);
-        string note = DesktopString(c, "noteID", 128);
-        int page = DesktopInt(c, "page", int.MinValue);
-        // The popover key uses the note id when present and the page otherwise; requests for a key
-        // not previously offered are ignored.
-        string key = note.Length != 0 ? $"{source}\n{document}\n{note}" : $"{source}\n{document}\n{page}";
-        if (!notePopupKeys.Contains(key)) return;
-        if (!learningState.ListActive) throw new InvalidOperationException("正式版学习后台暂不可用，暂时不能打开学习记录。");
-        if (action == "open")
-        {
-            string session = DesktopString(c, "session", 68);
-            // A session must be "pop-" followed by 64 hex characters, 68 in total.
-            if (session.Length != 68 || session[..4] != "pop-" || !IsHex(session[4..]))
-                throw new ArgumentException("笔记会话无效。");
-            if (!NoteBoundsRequest.TryFrom(c, out var bounds)) throw new ArgumentException("笔记位置无效。");
-            var request = new NotePopoverRequest { Document = document, SourceKind = source, NoteId = note, Page = page, Session = session, Bounds = bounds };
-            await OpenNotePopover(request);
-            return;
-        }
-        string text = "";
-        // Draft text is optional; when present it must be a string of at most 1200 characters
-        // without control characters.
-        if (c.TryGetProperty("text", out var textValue)) { if (textValue.ValueKind != JsonValueKind.String) throw new ArgumentException("编辑草稿无效。"); text = textValue.GetString()!; if (text.Length > 1200 || text.Any(char.IsControl)) throw new ArgumentException("编辑草稿无效。"); }
-        await api.PostJson("/api/reader/learning/notepopover", new
-        {
-            documentId = document, version = currentVersion, sourceKind = source, noteId = note, action, page, text
-        }).AndDispose();
-        if (action == "delete")
-        {
-            CloseNotePopover(false);
-            // Deleting the note being edited on the desktop drops its unsaved edits so the deleted
-            // mark is not kept as dirty.
-            if (currentId == document && desktopMark?.Id == note) { desktopDirty = false; desktopMark = null; SyncDesktop(true); }
-        }
-        await RefreshLearning(true);
-    }
-
     void CompleteOpening()
     {
         // The trace is recorded only if document, token and generation are all unchanged since
@@ -195,46 +153,14 @@ sealed partial class ReaderForm : Form
 
     #region 课程指向和笔记管理客户端
     static readonly JsonSerializerOptions learningJson = new() { PropertyNameCaseInsensitive = true };
-    static readonly (string Value, string Label)[] markColors = [("blue", "蓝色"), ("green", "绿色"), ("yellow", "黄色"), ("orange", "橙色"), ("purple", "紫色")];
+    static readonly (string Key, string Name)[] markColors = [("blue", "蓝色"), ("green", "绿色"), ("yellow", "黄色"), ("orange", "橙色"), ("purple", "紫色")];
 
     LearningMark? CurrentReadingResume() => learningState.Resumes.FirstOrDefault(r => r.DocumentId == currentId && r.Version == currentVersion && r.CanRead && r.PositionCompatible && r.Version == r.CurrentVersion);
     #endregion
 
     void OpenReadingContext(PageAnchor anchor, Point point)
     {
-        OpenReadingContextSafe(anchor, point);
-    }
-
-    async Task OpenReadingContextSafe(PageAnchor anchor, Point point)
-    {
-        try
-        {
-            if (desktopModal || desktopReading || htmlReader.Selecting || !pages.Visible || currentId is null) return;
-            CloseNotePopover(false);
-            // A fresh random session per menu ties later choices to this menu; stale sessions are
-            // rejected.
-            readingContextSession = Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
-            readingContextDocument = currentId; readingContextVersion = currentVersion; readingContextAccount = api.UserName;
-            readingContextAnchor = anchor; readingContextViewport = CaptureReadingAnchor(); readingContextOrigin = Location;
-            await desktop!.EnsureReady();
-            desktopReading = ModernDesktop && !ForceImageTest;
-            SyncDesktop(true);
-            readingContextWeb!.MoveTo(new Rectangle(0, 0, ClientSize.Width, ClientSize.Height), Rectangle.Empty);
-            readingContextWeb.Send(new {
-                type = "readingContext",
-                session = readingContextSession,
-                const_count = learningState.Notes.Count(n => n.ContentId is null),
-                version_count = learningState.Notes.Count(n => n.ContentId == currentId),
-                resume = CurrentReadingResume() is not null,
-                x = Math.Clamp(point.X - DesktopLeft, 8, Math.Max(8, ClientSize.Width - 260)),
-                y = Math.Clamp(point.Y - DesktopTop, 8, Math.Max(8, ClientSize.Height - 200)), generation
-            });
-            readingContextHost!.Visible = true;
-            readingContextHost.BringToFront();
-        }
-        catch (ReaderScreenAccessException)
-        {
-        }
+        _ = ShowReadingContext(anchor, point);
     }
 
     void CloseReadingContext(bool clear = false)
@@ -312,7 +238,7 @@ sealed partial class ReaderForm : Form
                 // persisting block does not clear reading and re-report on every tick.
                 if (!screenInterrupted || screenNotifiedBlock != screenBlock) PauseScreenReading(false);
             }
-            else if (ready && api.Token is not null && screenInterrupted && screenNotifiedBlock is ReaderScreenBlock.PolicyExpired or ReaderScreenBlock.CaptureProtection or ReaderScreenBlock.BulkReading)
+            else if (ready && api.Token is not null && screenInterrupted && screenNotifiedBlock is ReaderScreenBlock.PolicyExpired or ReaderScreenBlock.CaptureUnavailable or ReaderScreenBlock.BulkReading)
             {
                 string reason = screenNotifiedBlock == ReaderScreenBlock.BulkReading ? "BULK_READING" :
                     screenNotifiedBlock == ReaderScreenBlock.PolicyExpired ? "SCREEN_POLICY" : "CAPTURE_PROTECTION";
@@ -433,7 +359,7 @@ sealed partial class ReaderForm : Form
                     api.ReportAnomaly("REMOTE_TOOL", tool.vendor, pauseMessage, "paused");
             }
             else api.ReportAnomaly(screenBlock == ReaderScreenBlock.PolicyExpired ? "SCREEN_POLICY" : "CAPTURE_PROTECTION",
-                screenBlock.ToString(), pauseMessage, "paused", reason: screenBlock == ReaderScreenBlock.PolicyExpired
+                screenBlock.ToString(), pauseMessage, "paused", diagnosticCode: screenBlock == ReaderScreenBlock.PolicyExpired
                     ? api.NetworkUnavailable ? "POLICY_NETWORK_UNAVAILABLE" : "POLICY_LEASE_EXPIRED" : captureFailure);
         }
         // A new alert id is created on a changed reason, or on a user retry only when no alert is
@@ -499,7 +425,7 @@ sealed partial class ReaderForm : Form
 
         async void Refresh_Click(object? a, EventArgs b)
         {
-            try { await RefreshLearning(); await LoadDocuments(); }
+            try { await RefreshLearning(); await LoadCatalog(); }
             catch (Exception ex) { ClearReading(ex.Message); if (api.Token is null) ShowLogin(ex.Message); }
         }
 
