@@ -198,6 +198,54 @@ internal sealed partial class ReaderForm
             htmlReader.Marks(localMarks.Select(m => m with { Anchor = HtmlDisplayAnchor(m.Anchor) }), instant is null ? null : HtmlDisplayAnchor(instant.Anchor));
         }
     }
+    private async Task RefreshLearning()
+    {
+        // The sync revision is read before the request; a refresh that started from an older
+        // revision than one already applied, or under another sign-in, drops its result.
+        var token = api.Token; var revision = api.LearningSyncRevision;
+        try
+        {
+            using var result = await api.Json("/api/reader/learning");
+            if (api.Token != token || learningRefreshRevision > revision) return;
+            learningState = JsonSerializer.Deserialize<LearningState>(result, learningJson) ?? new();
+            learningRefreshRevision = revision; learningAvailable = true;
+        }
+        // A refresh that ends the session leaves its message on the login screen instead of
+        // throwing; LoginAndLoad reads it from there.
+        catch (Exception exception) when (api.Token is null) { ShowLogin(exception.Message); return; }
+        selectedLearningMark = learningState.Marks.FirstOrDefault(m => m.Id == selectedLearningMark?.Id);
+        // Categories are only appended, so an editor that is open keeps its selected index.
+        foreach (var category in learningState.Marks.Select(m => m.Category).Where(c => c.Length > 0 && !noteCategory.Items.Contains(c)).Distinct().ToArray()) noteCategory.Items.Add(category);
+        foreach (DataGridViewRow row in files.Rows)
+            if (row.Tag is DocumentItem item) row.Cells["progress"].Value = ProgressLabel(item);
+        UpdateLearningOverlays(); PopulateLearningMarks(); ShowMarkDetails();
+        allMarksButton.Enabled = true;
+        SyncDesktop(true);
+    }
+    private void ShowMarkDetails()
+    {
+        var mark = selectedLearningMark;
+        markDetails.Text = mark is null ? "" : $"{markColors.FirstOrDefault(c => c.Key == mark.Color).Name ?? "黄色"} · {UnifiedNoteTitle(mark)}\r\n{mark.DocumentTitle} · 第{mark.Anchor.Page + 1}页\r\n\r\n{(mark.Text.Length > 0 ? mark.Text : "未填写笔记内容。")}";
+        // Locating follows JumpToMark's rules; relocating needs a readable text, editing and
+        // deleting only a mark.
+        locateMark.Enabled = mark is { CanRead: true } && mark.Version == mark.CurrentVersion && MarkPositionCompatible(mark);
+        relocateMark.Enabled = mark is { CanRead: true };
+        editMark.Enabled = deleteMark.Enabled = mark is not null;
+        RefreshMarkDrawerLayout();
+    }
+    private void ShowLearningDrawer(bool allDocuments)
+    {
+        // The drawer sits in the reading panel, so it is brought forward when the file list shows.
+        if (!readingPanel.Visible) { browserPanel.Visible = false; readingPanel.Visible = true; readingPanel.BringToFront(); }
+        currentMarksOnly.Checked = !allDocuments;
+        learningDrawer.Visible = true;
+        PopulateLearningMarks();
+        ShowMarkDetails();
+    }
+    /// <summary>
+    /// A blank title shows as the page's default note title.
+    /// </summary>
+    private static string UnifiedNoteTitle(LearningMark mark) => string.IsNullOrWhiteSpace(mark.Title) ? $"第{mark.Anchor.Page + 1}页笔记" : mark.Title;
     private LearningProgress? CloudProgress(DocumentItem doc) =>
         learningState.Progress.FirstOrDefault(p => p.DocumentId == doc.Id && p.Version == doc.Version && p.Anchor.Space == "pages") ??
         learningState.Progress.FirstOrDefault(p => p.DocumentId == doc.Id && p.Version == doc.Version);

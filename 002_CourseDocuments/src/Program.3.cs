@@ -194,6 +194,18 @@ internal sealed partial class ReaderForm : Form
 
     private void ResetDesktopNoteNavigation() { desktopNavigationId = null; desktopNavigationDocument = null; desktopNavigationViewport = null; }
 
+    /// <summary>
+    /// Never null. The HTML reader gives its own anchor, or its current page when that anchor is
+    /// not valid; paged reading gives the page at the viewport top (20 px margin, as in FitPages)
+    /// and the fraction of that page above it.
+    /// </summary>
+    private PageAnchor CaptureReadingAnchor()
+    {
+        if (htmlReader.Active) return ValidHtmlAnchor(htmlReader.State.Anchor) ? htmlReader.State.Anchor : new PageAnchor(currentPage, 0, 0, 0, 0, "html-v1");
+        var top = Math.Max(0, -canvas.AutoScrollPosition.Y - 20); var page = pages.PageAt(top);
+        return new PageAnchor(page, 0, Math.Clamp((top - pages.PageTop(page)) / (double)Math.Max(1, pages.PageHeight(page)), 0, 1), 0, 0, "pages", null, 0, false);
+    }
+
     private (LearningMark? Previous, LearningMark? Next, int Count) DesktopNoteTargets()
     {
         if (!desktopReading || currentId is null || (!htmlReader.Active && pages.PageCount == 0)) return (null, null, 0);

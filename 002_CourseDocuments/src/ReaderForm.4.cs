@@ -144,6 +144,64 @@ internal sealed partial class ReaderForm : Form {
   files.KeyDown += async(_, e) => { if(e.KeyCode==Keys.Enter) { e.Handled=e.SuppressKeyPress=true; if(files.CurrentRow is not null) await OpenFileRow(files.CurrentRow.Index); } };
   return shell;
  }
+ /// <summary>
+ /// The reader fills the body and the notes drawer docks on its right. The drawer's seven rows are
+ /// header, search, filters, list, empty text, details (with the note editor over the preview)
+ /// and status; RefreshMarkDrawerLayout sizes rows 3 to 5.
+ /// </summary>
+ private Control BuildLearningBody(Control continuousReader) {
+  var body=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty};
+  var handlers=new MarkDrawerHandlers{form=this,body=body};
+  var close=new Button{Text="关闭",Width=64,Height=30,Dock=DockStyle.Right,FlatStyle=FlatStyle.Flat,BackColor=Color.White};
+  close.FlatAppearance.BorderColor=Color.FromArgb(217,217,217);
+  var header=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty};
+  header.Controls.Add(new Label{Text="我的笔记",Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleLeft,Font=new Font(Font,FontStyle.Bold)});header.Controls.Add(close);
+  var filters=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=1,Margin=Padding.Empty};
+  filters.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));filters.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
+  filters.Controls.Add(currentMarksOnly,0,0);filters.Controls.Add(markKindFilter,1,0);
+  // Index 0 of each list is the "none" entry: all kinds, no colour yet (Save stays disabled), no
+  // category. Lists are filled before the handlers are wired, so no filter runs while building.
+  markKindFilter.Items.AddRange(new object[]{"全部类型","笔记","书签"});markKindFilter.SelectedIndex=0;
+  noteColor.Items.Add("请选择书签颜色（必选）");noteColor.Items.AddRange(markColors.Select(c=>(object)c.Name).ToArray());noteColor.SelectedIndex=0;
+  noteCategory.Items.Add("不分类");noteCategory.SelectedIndex=0;
+  markList.ColumnHeadersVisible=false;markList.GridColor=Color.FromArgb(238,238,238);
+  markList.DefaultCellStyle=new DataGridViewCellStyle{BackColor=Color.White,ForeColor=Color.FromArgb(55,55,55),SelectionBackColor=Color.FromArgb(239,247,253),SelectionForeColor=Color.FromArgb(22,125,195),Padding=new Padding(4,6,4,6),WrapMode=DataGridViewTriState.True,Font=Font};
+  // Column 0 only carries the colour bar that PaintMarkCell draws.
+  markList.Columns.Add(new DataGridViewTextBoxColumn{Name="color",Width=12,MinimumWidth=12});
+  markList.Columns.Add(new DataGridViewTextBoxColumn{Name="title",AutoSizeMode=DataGridViewAutoSizeColumnMode.Fill});
+  markList.Columns.Add(new DataGridViewTextBoxColumn{Name="page",Width=72,MinimumWidth=64});
+  var markActions=new FlowLayoutPanel{Dock=DockStyle.Fill,Margin=Padding.Empty,WrapContents=false};
+  markActions.Controls.AddRange(new Control[]{locateMark,editMark,relocateMark,deleteMark});
+  markDetailsPreview.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
+  markDetailsPreview.RowStyles.Add(new RowStyle(SizeType.Percent,100));markDetailsPreview.RowStyles.Add(new RowStyle(SizeType.Absolute,40));
+  markDetailsPreview.Controls.Add(markDetails,0,0);markDetailsPreview.Controls.Add(markActions,0,1);
+  var editorActions=new FlowLayoutPanel{Dock=DockStyle.Fill,Margin=Padding.Empty,FlowDirection=FlowDirection.RightToLeft,WrapContents=false};
+  editorActions.Controls.AddRange(new Control[]{saveNote,cancelNote});
+  var editor=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=5,Margin=Padding.Empty,Padding=new Padding(0,8,0,0)};
+  editor.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
+  foreach(var height in new[]{34,34,34}) editor.RowStyles.Add(new RowStyle(SizeType.Absolute,height));
+  editor.RowStyles.Add(new RowStyle(SizeType.Percent,100));editor.RowStyles.Add(new RowStyle(SizeType.Absolute,42));
+  editor.Controls.Add(noteTitle,0,0);editor.Controls.Add(noteColor,0,1);editor.Controls.Add(noteCategory,0,2);editor.Controls.Add(noteText,0,3);editor.Controls.Add(editorActions,0,4);
+  noteEditor.Controls.Add(editor);
+  markDetailsArea.Controls.Add(markDetailsPreview);markDetailsArea.Controls.Add(noteEditor);
+  markDrawerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
+  foreach(var height in new[]{36,34,36,0,0,0,28}) markDrawerLayout.RowStyles.Add(new RowStyle(SizeType.Absolute,height));
+  markDrawerLayout.Controls.Add(header,0,0);markDrawerLayout.Controls.Add(markSearch,0,1);markDrawerLayout.Controls.Add(filters,0,2);markDrawerLayout.Controls.Add(markList,0,3);
+  markDrawerLayout.Controls.Add(markEmpty,0,4);markDrawerLayout.Controls.Add(markDetailsArea,0,5);markDrawerLayout.Controls.Add(learningStatus,0,6);
+  learningDrawer.Controls.Add(markDrawerLayout);
+  // The reader is added first so it fills what the right-docked drawer leaves.
+  body.Controls.Add(continuousReader);body.Controls.Add(learningDrawer);
+  close.Click+=handlers.CloseDrawer;
+  markList.CellPainting+=handlers.PaintMarkCell;
+  noteColor.SelectedIndexChanged+=handlers.NoteColorChanged;
+  markSearch.TextChanged+=handlers.FirstFilterChanged;currentMarksOnly.CheckedChanged+=handlers.SecondFilterChanged;markKindFilter.SelectedIndexChanged+=handlers.ThirdFilterChanged;
+  body.Resize+=handlers.BodyResized;learningDrawer.Resize+=handlers.DrawerResized;
+  markList.SelectionChanged+=handlers.MarkSelectionChanged;markList.CellDoubleClick+=handlers.MarkCellActivated;markList.KeyDown+=handlers.MarkListKeyDown;
+  saveNote.Click+=handlers.SaveNoteClicked;cancelNote.Click+=handlers.CancelNoteClicked;
+  locateMark.Click+=handlers.JumpClicked;editMark.Click+=handlers.EditClicked;relocateMark.Click+=handlers.RelocateClicked;deleteMark.Click+=handlers.DeleteClicked;
+  RefreshMarkDrawerLayout();
+  return body;
+ }
  private void ShowDirectory(DirectoryItem directory,bool preserveSearch=false) {
   ClearReading("选择文件后点击「打开阅读」，或双击文件行。");
   currentDirectory = directory;changingDirectory=true;

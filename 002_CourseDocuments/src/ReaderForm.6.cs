@@ -215,4 +215,34 @@ sealed partial class ReaderForm : WinForms.Form
         highlightTimer.Tick+=(_,_)=>{highlightTimer.Stop();pages.Highlight(null);};
         return panel;
     }
+
+    /// <summary>
+    /// Shared error handling of the learning buttons: the message goes to the drawer and the
+    /// status line, a rate limit is announced once, and a lost session returns to sign-in.
+    /// </summary>
+    private async Task LearningAction(Func<Task> action)
+    {
+        try{await action();}
+        catch(Exception error)
+        {
+            learningStatus.Text=message.Text=error.Message;
+            if(error is VaultRequestException{Status:429} limited)NotifyRateLimit(limited);
+            if(api.Token is null)ShowLogin(error.Message);
+            SyncDesktop(true);
+        }
+    }
+
+    /// <summary>
+    /// Starts a location pick in whichever reader is open; PollHtml and RegionChosen complete it
+    /// and Escape cancels it. A new note clears any relocation left from before.
+    /// </summary>
+    private async Task BeginNoteSelection(bool relocate)
+    {
+        if(currentId is null||(!htmlReader.Active&&!pages.Visible))throw new InvalidOperationException("请先打开一个文件。");
+        EnsureScreenAccess(true);
+        if(!relocate)relocatingId=null;
+        if(htmlReader.Active)await htmlReader.BeginSelection();else pages.BeginRegionSelection();
+        message.Text=relocate?"请在页面上选择笔记的新位置，按 Esc 取消。":"请在页面上选择做笔记的位置，按 Esc 取消。";
+        SyncDesktop(true);
+    }
 }

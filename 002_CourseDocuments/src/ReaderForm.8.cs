@@ -184,4 +184,59 @@ internal sealed partial class ReaderForm : Form
   /// </summary>
   internal void CenterLoginCard(object? a,EventArgs b){loginCard.Location=new(Math.Max(0,(form.loginPanel.Width-loginCard.Width)/2),Math.Max(0,(form.loginPanel.Height-loginCard.Height)/2));}
  }
+ /// <summary>
+ /// Rebuilds the mark list from the search text (title and text), the current-document box and
+ /// the kind filter, then reselects the selected mark when it is still listed.
+ /// </summary>
+ private void PopulateLearningMarks()
+ {
+  // MarkSelectionChanged ignores the selection events the rebuild raises.
+  populatingLearningMarks=true;
+  try
+  {
+   var search=markSearch.Text.Trim();
+   var kind=markKindFilter.SelectedIndex switch{1=>"note",2=>"bookmark",_=>null};
+   markList.Rows.Clear();
+   foreach(var m in learningState.Marks.Where(m=>(!currentMarksOnly.Checked||m.DocumentId==currentId)&&(kind==null||m.Kind==kind)&&(search.Length==0||UnifiedNoteTitle(m).Contains(search,StringComparison.OrdinalIgnoreCase)||m.Text.Contains(search,StringComparison.OrdinalIgnoreCase))))
+   {
+    markList.Rows[markList.Rows.Add("",UnifiedNoteTitle(m)+"\n"+m.DocumentTitle,$"第{m.Anchor.Page+1}页")].Tag=m;
+   }
+   markEmpty.Text=learningState.Marks.Count==0?"还没有笔记，打开资料后点击「做笔记」。":"没有符合条件的笔记。";
+   markList.ClearSelection();
+   foreach(DataGridViewRow row in markList.Rows)
+   {
+    if(row.Tag is LearningMark m&&m.Id==selectedLearningMark?.Id){row.Selected=true;break;}
+   }
+  }
+  finally{populatingLearningMarks=false;}
+  RefreshMarkDrawerLayout();
+ }
+ /// <summary>
+ /// Rows 3 to 5 of the drawer are the list, the empty text and the details, where the note editor
+ /// covers the preview: an open editor takes the whole middle, otherwise the list fills what the
+ /// empty text and details leave. State is read from the fields, not from Visible, which stays
+ /// false while the drawer is hidden.
+ /// </summary>
+ private void RefreshMarkDrawerLayout()
+ {
+  // Changing the rows lays the drawer out again, so the guard stops re-entry.
+  if(layingOutMarkDrawer){return;}
+  layingOutMarkDrawer=true;
+  try
+  {
+   var editing=editorDocumentId!=null;var empty=markList.Rows.Count==0;var details=editing||selectedLearningMark!=null;
+   markList.Visible=!editing&&!empty;markEmpty.Visible=!editing&&empty;
+   markDetailsArea.Visible=details;markDetailsPreview.Visible=!editing;
+   var rows=markDrawerLayout.RowStyles;
+   rows[3].SizeType=editing?SizeType.Absolute:SizeType.Percent;rows[3].Height=editing?0:100;
+   rows[4].Height=!editing&&empty?MarkUiSize(64):0;
+   rows[5].SizeType=editing?SizeType.Percent:SizeType.Absolute;
+   rows[5].Height=editing?100:details?Math.Min(MarkUiSize(240),learningDrawer.ClientSize.Height/2):0;
+  }
+  finally{layingOutMarkDrawer=false;}
+ }
+ /// <summary>
+ /// Scales a size given at 96 DPI, as ReaderDirectoryTree does; 300 at 144 DPI gives 450.
+ /// </summary>
+ private int MarkUiSize(int value)=>(int)Math.Round(value*DeviceDpi/96d);
 }
