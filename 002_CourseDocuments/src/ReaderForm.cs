@@ -264,7 +264,7 @@ sealed partial class ReaderForm : Form
   [DllImport("user32.dll")]
   static extern bool ReleaseCapture();
   [DllImport("user32.dll")]
-  static extern IntPtr SendMessage(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam);
+  static extern IntPtr SendMessage(IntPtr hwnd, int msg, nint wparam, nint lparam);
   [DllImport("user32.dll")]
   static extern bool ShowScrollBar(IntPtr hwnd, int bar, bool show);
   [DllImport("user32.dll")]
