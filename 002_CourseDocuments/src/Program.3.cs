@@ -156,7 +156,7 @@ internal sealed partial class ReaderForm : Form
         if (api.Token != token || api.NetworkUnavailable) return;
         if (target is null)
         {
-            if (readableDocuments.Count == 0) await LoadDocuments();
+            if (readableDocuments.Count == 0) await LoadCatalog();
             networkSuspended = false;
             message.Text = api.SyncMessage; return;
         }
@@ -194,6 +194,18 @@ internal sealed partial class ReaderForm : Form
 
     private void ResetDesktopNoteNavigation() { desktopNavigationId = null; desktopNavigationDocument = null; desktopNavigationViewport = null; }
 
+    /// <summary>
+    /// Never null. The HTML reader gives its own anchor, or its current page when that anchor is
+    /// not valid; paged reading gives the page at the viewport top (20 px margin, as in FitPages)
+    /// and the fraction of that page above it.
+    /// </summary>
+    private PageAnchor CaptureReadingAnchor()
+    {
+        if (htmlReader.Active) return ValidHtmlAnchor(htmlReader.State.Anchor) ? htmlReader.State.Anchor : new PageAnchor(currentPage, 0, 0, 0, 0, "html-v1");
+        var top = Math.Max(0, -canvas.AutoScrollPosition.Y - 20); var page = pages.PageAt(top);
+        return new PageAnchor(page, 0, Math.Clamp((top - pages.PageTop(page)) / (double)Math.Max(1, pages.PageHeight(page)), 0, 1), 0, 0, "pages", null, 0, false);
+    }
+
     private (LearningMark? Previous, LearningMark? Next, int Count) DesktopNoteTargets()
     {
         if (!desktopReading || currentId is null || (!htmlReader.Active && pages.PageCount == 0)) return (null, null, 0);
@@ -229,7 +241,7 @@ internal sealed partial class ReaderForm : Form
         QueueNotePopover(target, target.DocumentId, target.Version, target.Anchor);
     }
 
-    private void QueueNotePopover(LearningMark? mark, string doc, int version, PageAnchor anchor, bool editing = false) { _ = ShowNotePopoverSafe(mark, doc, version, anchor, editing); }
+    private void QueueNotePopover(LearningMark? mark, string doc, int version, PageAnchor anchor, bool editing = false) { _ = OpenNotePopover(mark, doc, version, anchor, editing); }
 
     private async Task ShowNotePopover(LearningMark? mark, string doc, int version, PageAnchor anchor, bool editing)
     {
@@ -241,9 +253,9 @@ internal sealed partial class ReaderForm : Form
         if (notePopupHost == null)
         {
             notePopupHost = new Panel { Visible = false, BackColor = Color.White };
-            notePopupWeb = new DesktopSurface(enforceOwnerActivation: true) { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.White };
+            notePopupWeb = new DesktopSurface(note: true) { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.White };
             notePopupHost.Controls.Add(notePopupWeb); Controls.Add(notePopupHost);
-            notePopupWeb.Command += async command => await NotePopoverCommand(command);
+            notePopupWeb.Command += async command => await HandleNotePopoverCommand(command);
             noteOutsideFilter = new NoteOutsideClickFilter(point =>
             {
                 if (notePopupHost.Visible && !notePopupEditing && !notePopupSaving && !notePopupHost.RectangleToScreen(notePopupHost.ClientRectangle).Contains(point)) _ = CloseNoteAfterOutsideClick(notePopupSession);
