@@ -131,3 +131,38 @@ public sealed class UpdatePackageTests : IDisposable
 		Assert.Equal(new[] { Path.Combine(root, "reader.zip") }, Directory.GetFileSystemEntries(root));
 	}
 }
+
+public sealed class DeltaPackageTests : IDisposable
+{
+	readonly string root = Path.Combine(Path.GetTempPath(), "delta-tests-" + Guid.NewGuid().ToString("N"));
+	public DeltaPackageTests() => Directory.CreateDirectory(root);
+	public void Dispose() => Directory.Delete(root, true);
+
+	[Fact]
+	public void PatchRebuildsTheNewExecutableFromTheOldOneAndRefusesAChangedBase()
+	{
+		var fixture = new ReleaseFixture();
+		var old = Encoding.UTF8.GetBytes("MZ reader 1.2.2 shared runtime");
+		var added = fixture.Executable.Skip(3).ToArray();
+		using var memory = new MemoryStream();
+		using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
+		{
+			void Add(string name, byte[] data) { using var s = zip.CreateEntry(name).Open(); s.Write(data, 0, data.Length); }
+			Add("delta.json", JsonSerializer.SerializeToUtf8Bytes(new { schema = 1, baseSha256 = TestSigner.Hex(old), targetSha256 = TestSigner.Hex(fixture.Executable), targetSize = (long)fixture.Executable.Length,
+				operations = new object[] { new { size = 3L, sha256 = TestSigner.Hex(old.Take(3).ToArray()), sourceOffset = 0L }, new { size = (long)added.Length, sha256 = TestSigner.Hex(added), entry = "data/0000" } } }));
+			Add("data/0000", added);
+			Add("reader.integrity.json", Encoding.UTF8.GetBytes(fixture.Signer.Envelope(fixture.Manifest(TestSigner.Hex(fixture.Executable)))));
+			Add("使用说明.txt", Encoding.UTF8.GetBytes("使用说明"));
+		}
+		var patch = Path.Combine(root, "patch.partial");
+		File.WriteAllBytes(patch, memory.ToArray());
+		var offer = new ReaderDeltaOffer(TestSigner.Hex(old), "reader-1.2.3.delta", memory.Length, TestSigner.Hex(memory.ToArray()));
+		var release = new ReaderRelease("1.2.3", "test-release", "reader-1.2.3.zip", 1, new string('a', 64), "越造阅读器-1.2.3.exe", TestSigner.Hex(fixture.Executable), [offer]);
+		var source = Path.Combine(root, "越造阅读器-1.2.2.exe");
+		File.WriteAllBytes(source, old);
+		var installed = ReaderDeltaPackage.Install(patch, source, Path.Combine(root, "1.2.3-aaaaaaaaaaaa"), release, offer, fixture.Signer.PublicKey, CancellationToken.None);
+		Assert.Equal(fixture.Executable, File.ReadAllBytes(installed));
+		File.WriteAllBytes(source, Encoding.UTF8.GetBytes("MZ another build"));
+		Assert.Throws<InvalidDataException>(() => ReaderDeltaPackage.Install(patch, source, Path.Combine(root, "other"), release, offer, fixture.Signer.PublicKey, CancellationToken.None));
+	}
+}
