@@ -2,39 +2,21 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Asn1.X9;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
+using CourseVault;
 using Xunit;
 
 namespace CourseDocuments.Tests;
 
 /// <summary>
-/// A P-256 key the test makes, signing envelopes {payload, signature} as the release pipeline does.
+/// A P-256 key the test makes (the stand-in server's VaultKey), signing envelopes {payload, signature} as
+/// the release pipeline does.
 /// </summary>
 internal sealed class TestSigner
 {
-	readonly AsymmetricCipherKeyPair pair;
-	public TestSigner()
-	{
-		var generator = new ECKeyPairGenerator();
-		generator.Init(new ECKeyGenerationParameters(X9ObjectIdentifiers.Prime256v1, new SecureRandom()));
-		pair = generator.GenerateKeyPair();
-		PublicKey = Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(pair.Public).GetEncoded());
-	}
-	public string PublicKey { get; }
-	public string Envelope(object payload) => Envelope(JsonSerializer.SerializeToUtf8Bytes(payload));
-	public string Envelope(byte[] payload)
-	{
-		var signer = SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
-		signer.Init(true, pair.Private);
-		signer.BlockUpdate(payload, 0, payload.Length);
-		return JsonSerializer.Serialize(new { payload = Convert.ToBase64String(payload), signature = Convert.ToBase64String(signer.GenerateSignature()) });
-	}
-	public static string Hex(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
+	readonly VaultKey key = new();
+	public string PublicKey => key.PublicKey;
+	public string Envelope(object payload) => JsonSerializer.Serialize(key.Envelope(JsonSerializer.SerializeToUtf8Bytes(payload)));
+	public static string Hex(byte[] data) => VaultKey.Sha256(data);
 }
 
 /// <summary>

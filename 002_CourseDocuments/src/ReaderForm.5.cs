@@ -289,7 +289,7 @@ sealed partial class ReaderForm:Form
             if(checkingSafety||securityBlocked)return;
             checkingSafety=true;
             try{await Task.Run(ReaderHardening.Inspect);}
-            catch(Exception error){if(!IsDisposed)BlockReaderSafety(error as ReaderSafetyException??new ReaderSafetyException("H10","安全校验未能完成，请重新启动官方程序包。","INTEGRITY_MANIFEST"));}
+            catch(Exception error){if(!IsDisposed)BlockReaderSafety(error as ReaderSafetyException??ReaderHardening.Failure("H10","INTEGRITY_MANIFEST"));}
             finally{checkingSafety=false;}
         };
         Shown+=(_,_)=>safetyTimer.Start();
