@@ -39,7 +39,7 @@ public sealed class ContinuousPagesTests
 	}
 
 	[Fact]
-	public void Pages_are_stacked_with_a_gap_and_positions_map_back_to_pages()
+	public void PagesAreStackedWithAGapAndPositionsMapBackToPages()
 	{
 		using var pages = new ContinuousPages();
 		pages.Reset(3, new[] { 1.5, 1.0, 2.0 });
@@ -54,7 +54,7 @@ public sealed class ContinuousPagesTests
 	}
 
 	[Fact]
-	public void A_viewport_height_gives_each_page_a_screen_unless_the_slices_are_seamless()
+	public void AViewportHeightGivesEachPageAScreenUnlessTheSlicesAreSeamless()
 	{
 		using var pages = new ContinuousPages();
 		pages.Reset(2, new[] { 1.0, 1.0 });
@@ -67,7 +67,7 @@ public sealed class ContinuousPagesTests
 	}
 
 	[Fact]
-	public void A_decoded_image_replaces_the_placeholder_ratio_but_not_a_given_page_size()
+	public void ADecodedImageReplacesThePlaceholderRatioButNotAGivenPageSize()
 	{
 		using var pages = new ContinuousPages();
 		pages.Reset(2);
@@ -81,7 +81,7 @@ public sealed class ContinuousPagesTests
 	}
 
 	[Fact]
-	public void An_authorized_page_image_is_drawn_over_the_page_and_reported()
+	public void AnAuthorizedPageImageIsDrawnOverThePageAndReported()
 	{
 		using var pages = new ContinuousPages();
 		pages.Reset(1, new[] { 0.5 });
@@ -104,7 +104,7 @@ public sealed class ContinuousPagesTests
 	}
 
 	[Fact]
-	public void A_drag_in_selection_mode_chooses_a_region_as_fractions_of_its_page()
+	public void ADragInSelectionModeChoosesARegionAsFractionsOfItsPage()
 	{
 		using var pages = Shown(1.5, 1.5);
 		PageAnchor? chosen = null;
@@ -118,7 +118,7 @@ public sealed class ContinuousPagesTests
 	}
 
 	[Fact]
-	public void A_click_marks_a_point_and_a_drag_never_leaves_its_page()
+	public void AClickMarksAPointAndADragNeverLeavesItsPage()
 	{
 		using var pages = Shown(1.5, 1.5);
 		var chosen = new List<PageAnchor>();
@@ -136,7 +136,7 @@ public sealed class ContinuousPagesTests
 	}
 
 	[Fact]
-	public void A_page_still_loading_cannot_be_picked_and_scrolling_drops_a_drag()
+	public void APageStillLoadingCannotBePickedAndScrollingDropsADrag()
 	{
 		using var pages = new ContinuousPages();
 		pages.Reset(2, new[] { 1.5, 1.5 });
@@ -156,7 +156,7 @@ public sealed class ContinuousPagesTests
 	}
 
 	[Fact]
-	public void Fitting_follows_the_viewport_height_and_the_page_ratio()
+	public void FittingFollowsTheViewportHeightAndThePageRatio()
 	{
 		var zoom = new ReaderPageZoom();
 		Assert.Equal(666, zoom.Resolve(1000, 840, 1.2));
@@ -166,7 +166,7 @@ public sealed class ContinuousPagesTests
 	}
 
 	[Fact]
-	public void Zoom_steps_stay_between_half_the_fit_width_and_the_available_width()
+	public void ZoomStepsStayBetweenHalfTheFitWidthAndTheAvailableWidth()
 	{
 		var zoom = new ReaderPageZoom();
 		zoom.Resolve(1000, 840, 1.2);
@@ -181,7 +181,7 @@ public sealed class ContinuousPagesTests
 	}
 
 	[Fact]
-	public void A_kept_zoom_is_clamped_again_when_the_viewport_narrows()
+	public void AKeptZoomIsClampedAgainWhenTheViewportNarrows()
 	{
 		var zoom = new ReaderPageZoom();
 		zoom.Resolve(1000, 840, 1.2);
@@ -192,14 +192,14 @@ public sealed class ContinuousPagesTests
 	}
 
 	[Fact]
-	public void Visible_pages_load_first_then_neighbours_alternate_outward_ahead_first()
+	public void VisiblePagesLoadFirstThenNeighboursAlternateOutwardAheadFirst()
 	{
 		Assert.Equal(new[] { 4, 6, 3, 7, 2, 8, 1, 9 }, ReaderPagePlan.Ordered(5, 20, Array.Empty<int>(), -1));
 		Assert.Equal(new[] { 5, 6, 4, 7, 3, 8, 2, 9, 1 }, ReaderPagePlan.Ordered(5, 20, new[] { 5, 6 }));
 	}
 
 	[Fact]
-	public void The_plan_leaves_out_pages_outside_the_document_and_repeats()
+	public void ThePlanLeavesOutPagesOutsideTheDocumentAndRepeats()
 	{
 		Assert.Equal(new[] { 1, 2, 0 }, ReaderPagePlan.Ordered(1, 3, new[] { -1, 1, 1, 7 }));
 	}

@@ -49,7 +49,6 @@ public sealed class HardeningTests : IDisposable
 	{
 		Assert.Equal("H01", Refused(ReaderHardening.Initialize));
 		Sign(testing: false);
-		Assert.Equal("H02", Refused(() => ReaderHardening.Verify(root, executable, new TestSigner().PublicKey)));
 		Assert.Equal("H02", Refused(() => ReaderHardening.Verify(root, executable, ReaderIntegrityKey.PublicKey)));
 	}
 

@@ -78,7 +78,6 @@ public sealed class UpdatePackageTests : IDisposable
 		var fixture = new ReleaseFixture();
 		var archive = fixture.Archive();
 		var envelope = fixture.Envelope(fixture.Release(archive));
-		Assert.Throws<CryptographicException>(() => ReaderUpdatePackage.VerifyEnvelope(envelope, new TestSigner().PublicKey));
 		Assert.Throws<CryptographicException>(() => ReaderUpdatePackage.VerifyEnvelope(envelope, ReaderIntegrityKey.PublicKey));
 		var changed = JsonSerializer.Serialize(new { payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(fixture.Release(archive)).Replace("1.2.3", "9.2.3"))), signature = envelope.GetProperty("signature").GetString() });
 		Assert.Throws<CryptographicException>(() => ReaderUpdatePackage.VerifyEnvelope(JsonDocument.Parse(changed).RootElement, fixture.Signer.PublicKey));

@@ -10,8 +10,7 @@
   addEventListener('keydown', function (e) { if (e.key === 'Escape') choose('close'); });
   web.addEventListener('message', function (e) {
     var m = e.data;
-    // ReaderForm.7's OpenReadingContextSafe sends the same session as type "readingContext".
-    if (!m || (m.type !== 'context' && m.type !== 'readingContext')) return;
+    if (!m || m.type !== 'context') return;
     session = m.session;
     window.__contextApplied = session;
     document.querySelector('[data-choice]').focus();

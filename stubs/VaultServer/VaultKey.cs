@@ -1,6 +1,6 @@
 // Stands in for the course-vault server's keys: ECDSA P-256 with SHA-256 and 64-byte r‖s (P1363) signatures,
-// keys as base64 SubjectPublicKeyInfo, as the reader signs requests (VaultApi.cs:86) and checks policies and
-// releases (ReaderScreenAccess.cs:65-69, ReaderUpdatePackage.cs:40-49). Built on BouncyCastle, so it needs
+// keys as base64 SubjectPublicKeyInfo, as the reader signs requests (VaultApi.SendOnce) and checks policies and
+// releases (ReaderScreenPolicy.Accept, ReaderUpdatePackage.VerifyEnvelope). Built on BouncyCastle, so it needs
 // nothing from the reader or its net48 stand-ins. Tests sign their own fixtures with a new VaultKey.
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Crypto;

@@ -227,7 +227,7 @@ public sealed partial class VaultServer : IDisposable
 
     /// <summary>
     /// The reader signs METHOD, route, hex SHA-256 of the body, time, nonce, "v2", version and release, one
-    /// a line (VaultApi.cs:80-94); the key that must verify it depends on the route.
+    /// a line (VaultApi.SendOnce); the key that must verify it depends on the route.
     /// </summary>
     static Signed Signature(HttpListenerRequest request, string method, string route, byte[] body)
     {
@@ -308,7 +308,7 @@ public sealed partial class VaultServer : IDisposable
         }
         return Json(new { accepted });
     }
-    /// <summary>The screen policy's payload (ReaderScreenAccess.cs:54-88), valid 30 s, signed with the server's own key.</summary>
+    /// <summary>The screen policy's payload (ReaderScreenPolicy.Accept), valid 30 s, signed with the server's own key.</summary>
     public JsonElement Policy(string userId, string deviceId, string token, string nonce)
     {
         long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
