@@ -256,7 +256,8 @@
       var item = el('div', 'note ' + m.color);
       item.classList.toggle('active', popup.id === m.id);
       item.append(el('strong', null, m.title + (popup.id === m.id && popup.dirty ? '（未保存）' : '')),
-        el('p', 'muted', m.documentTitle + ' · 第' + m.page + '页'), el('p', null, m.text || '未填写内容'));
+        el('p', 'muted', m.documentTitle + ' · 第' + m.page + '页 · ' + m.percent + '%'), el('p', null, m.text || '未填写内容'));
+      if (m.sourceText) item.append(el('p', 'muted', '“' + m.sourceText + '”'));
       if (!m.canRead) item.append(el('p', 'muted', '正文授权已失效；可查看、编辑私人记录。'));
       else if (!m.positioned) item.append(el('p', 'muted', '旧版本位置需要核对，请选择「重新定位」。'));
       var actions = el('div', 'actions');
@@ -288,7 +289,7 @@
     title.oninput = text.oninput = palette.onchange = function () {
       if (dirty !== (snapshot() !== baseline)) { dirty = !dirty; send('dirty', { value: dirty }); }
     };
-    var close = function () { closeDialog(); send('cancelNote'); };
+    var close = function () { send('cancelNote'); closeDialog(); };
     var cancel = function () { if (dirty) confirmBox('记录尚未保存，是否放弃修改？', '放弃修改', close); else close(); };
     var save = function () {
       if (!color()) { $('dialogError').textContent = '请选择一种书签颜色。'; return; }
@@ -358,14 +359,14 @@
         $('server').value = m.server; $('username').value = m.username; $('password').value = m.password; $('remember').checked = m.remember;
         break;
       case 'showAccountPicker': if (s && s.accounts.length) accounts(); break;
-      case 'confirmClose': confirmBox('记录尚未保存，是否放弃修改？', '放弃并关闭', function () { send('window', { value: 'closeApproved' }); }); break;
+      case 'confirmClose': if (!$('confirm').hidden && $('confirmCancel').hidden) alertShown = {}; confirmBox('记录尚未保存，是否放弃修改？', '放弃并关闭', function () { send('window', { value: 'closeApproved' }); }); break;
       case 'escape':
-        if (!$('confirm').hidden) closeConfirm();
+        if (!$('confirm').hidden) { if ($('confirmCancel').hidden) $('confirmOk').onclick(); else closeConfirm(); }
         else if (dialog) dialog.onEscape();
         else if (notesOpen) { notesOpen = false; render(); }
         else send('closeContext');
         break;
-      case 'editorClosed': if (dialog && dialog.editor) { closeDialog(); send('cancelNote'); } break;
+      case 'editorClosed': if (dialog && dialog.editor) { send('cancelNote'); closeDialog(); } break;
       case 'popupState': popup = { id: m.id, dirty: m.dirty }; if (s && s.loggedIn) renderNotes(); break;
       case 'contextChoice': send(m.choice === 'note' ? 'contextNote' : 'contextResume', { session: m.session }); break;
       case 'diagnosticsReport': report(m.report); break;

@@ -107,8 +107,9 @@ sealed partial class ReaderForm : Form
         if (fit) pageZoom.Fit(); else pageZoom.Change(direction);
         FitPages();
         // The zoom keeps the reading position: the anchor page top plus its fractional offset
-        // scaled to the new page height. Fit goes to the top of the anchor page.
-        canvas.AutoScrollPosition = new Point(0, pages.PageTop(Math.Clamp(anchor.Page, 0, Math.Max(0, pageCount - 1))) + (fit ? 0 : (int)Math.Round(anchor.Y * pages.PageHeight(anchor.Page))));
+        // scaled to the new page height, and the 20 px margin the anchor left out once the view
+        // was scrolled, as in FitPages. Fit goes to the top of the anchor page.
+        canvas.AutoScrollPosition = new Point(0, pages.PageTop(Math.Clamp(anchor.Page, 0, Math.Max(0, pageCount - 1))) + (fit ? 0 : (int)Math.Round(anchor.Y * pages.PageHeight(anchor.Page)) + (anchor.Page + anchor.Y > 0 ? 20 : 0)));
         // FitPages runs again after scrolling because the new scroll position can change the
         // layout.
         FitPages(); QueueVisiblePages(); SyncDesktop(true);
