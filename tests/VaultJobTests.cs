@@ -220,6 +220,23 @@ public sealed class ReadingTests
 		await Assert.ThrowsAsync<IOException>(() => reader.Api.Json("/api/reader/documents/d-general/open"));
 		using (await reader.Api.Json("/api/reader/coursewares")) { }
 	}
+
+	[Fact]
+	public async Task HtmlDocumentIsReadThroughItsManifestChunksAndPictures()
+	{
+		using var vault = new Vault();
+		var reader = vault.Add();
+		await reader.SignIn();
+		using var open = await reader.Api.Json("/api/reader/documents/d-cases/open?view=html-chunks&bootstrap=1");
+		string plan = open.RootElement.GetProperty("htmlBootstrap").GetProperty("key").GetString()!;
+		using (var chunk = await reader.Api.Json($"/api/reader/documents/d-cases/html-chunks/2?v=2&plan={plan}"))
+			Assert.Equal(2, chunk.RootElement.GetProperty("index").GetInt32());
+		using (var image = Image.FromStream(new MemoryStream(await reader.Api.HtmlAsset("d-cases", 2, plan, 2, 1))))
+			Assert.Equal(new Size(320, 180), image.Size);
+		var stale = await Assert.ThrowsAsync<VaultRequestException>(() => reader.Api.HtmlAsset("d-cases", 1, plan, 2, 1));
+		Assert.Equal(409, stale.Status);
+		Assert.NotNull(reader.Api.Token);
+	}
 }
 
 public sealed class LearningTests

@@ -71,7 +71,7 @@ partial class VaultServer
         return document == null ? null : new
         {
             documentId = progress.DocumentId, documentTitle = document.Title, version = progress.Version, anchor = progress.Anchor,
-            percent = Math.Min(100, (progress.Furthest + 1) * 100 / document.PageSizes.Count), updatedAt = progress.UpdatedAt
+            percent = Math.Min(100, (progress.Furthest + 1) * 100 / document.PageCount), updatedAt = progress.UpdatedAt
         };
     }
     /// <summary>
@@ -98,16 +98,17 @@ partial class VaultServer
                 int version = value.GetProperty("version").GetInt32();
                 if (version < 1 || version > document.Version) throw Refuse(409, "资料版本已更新，请重新打开。");
                 // The stream is the device the session was signed in on; its sequence only moves forward, per
-                // document version, and an older write loses to what is already stored.
+                // document version, and an older write loses to what is already stored. A stream seen for the
+                // first time starts its sequence here.
                 if (Text(value, "clientStreamId") != session.DeviceId || !value.GetProperty("clientSequence").TryGetInt64(out long sequence) ||
                     sequence is <= 0 or > 9007199254740991)
                     throw Refuse(400, "同步设备或序号无效");
                 string key = document.Id + ":" + version, stream = session.DeviceId + "\n" + key;
                 learner.Progress.TryGetValue(key, out var progress);
-                if (progress == null || sequence > learner.Sequences[stream])
+                if (progress == null || !learner.Sequences.TryGetValue(stream, out long last) || sequence > last)
                 {
                     learner.Sequences[stream] = sequence;
-                    int furthest = Math.Min(document.PageSizes.Count - 1, value.GetProperty("furthest").GetProperty("page").GetInt32());
+                    int furthest = Math.Min(document.PageCount - 1, value.GetProperty("furthest").GetProperty("page").GetInt32());
                     learner.Progress[key] = progress = new Progress
                     {
                         DocumentId = document.Id, Version = version, Anchor = value.GetProperty("anchor").Clone(),

@@ -29,6 +29,7 @@ public sealed partial class VaultServer : IDisposable
         public string Id { get; set; } = "";
         public string Title { get; set; } = "";
         public string Description { get; set; } = "";
+        public int CoverRevision { get; set; }
         public List<Chapter> Chapters { get; set; } = new();
     }
     public sealed class Chapter
@@ -45,6 +46,9 @@ public sealed partial class VaultServer : IDisposable
         public string Type { get; set; } = "";
         public int Version { get; set; }
         public List<PageSize> PageSizes { get; set; } = new();
+        /// <summary>An HTML document's chunks, each its own HTML; a page of it is a chunk.</summary>
+        public List<string> Chunks { get; set; } = new();
+        public int PageCount => Chunks.Count > 0 ? Chunks.Count : PageSizes.Count;
     }
     public sealed class PageSize
     {
@@ -186,11 +190,11 @@ public sealed partial class VaultServer : IDisposable
             case "GET /api/reader/coursewares":
                 return Json(Courses.Where(c => account.Courses.Contains(c.Id)).Select(c => new
                 {
-                    c.Id, c.Title, c.Description,
+                    c.Id, c.Title, c.Description, c.CoverRevision,
                     chapters = c.Chapters.Select(h => new
                     {
                         isRoot = h.IsRoot, h.Id, h.Title,
-                        documents = h.Documents.Select(d => new { d.Id, d.Title, pageCount = d.PageSizes.Count, d.Type, d.Version })
+                        documents = h.Documents.Select(d => new { d.Id, d.Title, pageCount = d.PageCount, d.Type, d.Version })
                     })
                 }));
             case "GET /api/reader/learning":
@@ -202,17 +206,42 @@ public sealed partial class VaultServer : IDisposable
         }
         if (method == "POST" && path.StartsWith("/api/reader/learning/", StringComparison.Ordinal))
             return LearningWrite(account, session, parts, value);
-        if (parts.Length is 6 or 7 && path.StartsWith("/api/reader/documents/", StringComparison.Ordinal))
+        if (method == "GET" && parts.Length == 6 && parts[5] == "cover" && path.StartsWith("/api/reader/coursewares/", StringComparison.Ordinal))
+            return Cover(parts[4], account, Query(route));
+        if (parts.Length is 6 or 7 or 8 && path.StartsWith("/api/reader/documents/", StringComparison.Ordinal))
         {
             var (item, _) = Readable(parts[4], account);
+            var query = Query(route);
             switch (method + " " + parts[5] + " " + parts.Length)
             {
                 case "GET open 6":
-                    return Json(new { pageCount = item.PageSizes.Count, version = item.Version, renderMode = "pages", pageSizes = item.PageSizes });
+                    if (item.Chunks.Count == 0)
+                        return Json(new { pageCount = item.PageSizes.Count, version = item.Version, renderMode = "pages", pageSizes = item.PageSizes });
+                    // Asked with bootstrap=1, the manifest comes inline and saves the reader one request.
+                    return Json(query.ContainsKey("bootstrap")
+                        ? new { pageCount = item.PageCount, version = item.Version, renderMode = "html-chunks", htmlBootstrap = Manifest(item, account, session) }
+                        : (object)new { pageCount = item.PageCount, version = item.Version, renderMode = "html-chunks" });
                 case "GET status 6":
                     return Json(new { version = item.Version });
+                case "GET prepare 6":
+                    Current(item, query);
+                    return Json(new { });
                 case "GET pages 7":
-                    return Page(item, parts[6], Query(route), request.Headers["If-None-Match"]);
+                    return Page(item, parts[6], query, request.Headers["If-None-Match"]);
+                case "GET html-manifest 6":
+                    Current(Html(item), query);
+                    return Json(Manifest(item, account, session));
+                case "GET html-chunks 7":
+                    Planned(item, session, query);
+                    return Json(Chunk(item, Index(parts[6], item.Chunks.Count)));
+                case "GET html-assets 8":
+                    Planned(item, session, query);
+                    return Asset(item, Index(parts[6], item.Chunks.Count), parts[7]);
+                case "POST html-view 6":
+                    Planned(item, session, query);
+                    if ((value.TryGetProperty("indices", out var indices) ? indices : value.GetProperty("chunkIndexes")).EnumerateArray().Any(i => i.GetInt32() < 0 || i.GetInt32() >= item.Chunks.Count))
+                        throw Refuse(404, "内容不存在。");
+                    return Json(new { });
                 case "POST page-view 6":
                     int page = value.GetProperty("page").GetInt32();
                     if (value.GetProperty("version").ValueKind != JsonValueKind.Null && value.GetProperty("version").GetInt32() != item.Version)
@@ -334,8 +363,7 @@ public sealed partial class VaultServer : IDisposable
     static Answer Page(Document document, string number, Dictionary<string, string> query, string? cachedTag)
     {
         if (!int.TryParse(number, NumberStyles.None, CultureInfo.InvariantCulture, out int page) || page >= document.PageSizes.Count) throw Refuse(404, "页面不存在。");
-        if (query.TryGetValue("v", out var version) && version != document.Version.ToString(CultureInfo.InvariantCulture))
-            throw Refuse(409, "资料版本已更新，请重新打开。");
+        if (query.ContainsKey("v")) Current(document, query);
         var size = document.PageSizes[page];
         int width = size.Width;
         if (query.TryGetValue("width", out var requested))
@@ -346,19 +374,28 @@ public sealed partial class VaultServer : IDisposable
         }
         string tag = "\"" + VaultKey.Sha256(Encoding.UTF8.GetBytes($"{document.Id}:{document.Version}:{page}:{width}")) + "\"";
         if (cachedTag == tag) return new(304, Array.Empty<byte>(), Tag: tag);
-        int height = (int)Math.Round(width * (double)size.Height / size.Width);
+        return new(200, Picture(width, (int)Math.Round(width * (double)size.Height / size.Width), page + 1), "image/png", tag);
+    }
+    /// <summary>The version asked for (v) must be the document's current one.</summary>
+    static void Current(Document document, Dictionary<string, string> query)
+    {
+        if (!query.TryGetValue("v", out var version) || version != document.Version.ToString(CultureInfo.InvariantCulture))
+            throw Refuse(409, "资料版本已更新，请重新打开。");
+    }
+    /// <summary>A white PNG with as many dark bars as asked, so pictures of different pages or revisions differ.</summary>
+    static byte[] Picture(int width, int height, int bars)
+    {
         using var bitmap = new Bitmap(width, height);
         using (var graphics = Graphics.FromImage(bitmap))
         using (var ink = new SolidBrush(Color.FromArgb(64, 64, 64)))
         {
             graphics.Clear(Color.White);
-            // One bar a page number, so pages differ.
-            for (int line = 0; line <= page; line++)
+            for (int line = 0; line < bars; line++)
                 graphics.FillRectangle(ink, width / 10, height / 10 + line * height / 20, width * 8 / 10, Math.Max(1, height / 40));
         }
         using var output = new MemoryStream();
         bitmap.Save(output, ImageFormat.Png);
-        return new(200, output.ToArray(), "image/png", tag);
+        return output.ToArray();
     }
     Answer Download(string name)
     {
