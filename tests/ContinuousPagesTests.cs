@@ -156,6 +156,21 @@ public sealed class ContinuousPagesTests
 	}
 
 	[Fact]
+	public void TheArrowKeysReachThePagesAndScrollThem()
+	{
+		using var pages = Shown(1.5, 1.5);
+		var scrolled = new List<int>();
+		pages.ScrollBy += scrolled.Add;
+		// Windows asks IsInputKey before delivering an arrow key; false moves the focus instead.
+		foreach (var key in new[] { Keys.Down, Keys.Up })
+		{
+			Assert.True((bool)typeof(ContinuousPages).GetMethod("IsInputKey", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(pages, new object[] { key })!);
+			typeof(ContinuousPages).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(pages, new object[] { new KeyEventArgs(key) });
+		}
+		Assert.Equal(new[] { 60, -60 }, scrolled);
+	}
+
+	[Fact]
 	public void FittingFollowsTheViewportHeightAndThePageRatio()
 	{
 		var zoom = new ReaderPageZoom();

@@ -274,6 +274,8 @@ internal sealed class ContinuousPages : Control
             if (e is HandledMouseEventArgs handled) handled.Handled = true;
         }
     }
+    // The arrow keys would otherwise move focus to the next control and never reach OnKeyDown.
+    protected override bool IsInputKey(Keys keyData) => keyData is Keys.Up or Keys.Down || base.IsInputKey(keyData);
     protected override void OnKeyDown(KeyEventArgs e)
     {
         int delta = e.KeyCode switch { Keys.Down => 60, Keys.Up => -60,
