@@ -862,6 +862,8 @@ sealed partial class VaultApi : IDisposable
                 message, "signed_out", diagnosticCode: failure);
             ScreenPolicy.Reset();
             Token = null!;
+            UserName = "";
+            CloseSync();
             SessionEnded?.Invoke(message);
             throw new IOException(message);
         }
