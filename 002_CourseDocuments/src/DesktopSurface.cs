@@ -33,7 +33,8 @@ internal sealed class DesktopSurface : WebView2
             note ? Origin + "/note.html" : Index;
     }
     public bool Ready { get; private set; }
-    public Task Start() => initialization ??= Initialize();
+    // A failed initialization is started again on the next call instead of rethrowing.
+    public Task Start() => initialization is { IsFaulted: false } ? initialization : initialization = Initialize();
     private async Task Initialize()
     {
         var env = await CoreWebView2Environment.CreateAsync(null, profile, new("--disable-backgrounding-occluded-windows"));

@@ -170,8 +170,8 @@ namespace CourseDocuments
         public async Task Open(string html, int pages, string watermark, bool strong, JsonElement? chunks = null, Func<int, int, Task<byte[]>> loadAsset = null)
         {
             // Initialization is started once and shared, so concurrent Open calls await the same
-            // environment instead of creating a second one.
-            initializing ??= Initialize();
+            // environment instead of creating a second one; a failed one is started again.
+            if (initializing is null || initializing.IsFaulted) initializing = Initialize();
             await initializing;
             // Clearing first resets Active so pending asset loads and polling loops from the
             // previous document stop before new URIs are set.
@@ -190,7 +190,8 @@ namespace CourseDocuments
             string script = "window.__vaultDesktopFont=true;" + Resource("WebReaderPaint.js") + Resource("WebReaderImagePreview.js")
                           + chunkScript
                           + Resource("WebReaderBridge.js").Replace("__PAGE_COUNT__", Math.Max(1, pages).ToString());
-            int headAt = html.IndexOf("<head", StringComparison.OrdinalIgnoreCase);
+            // The tag name must end after "head", so a <header> element is not taken for it.
+            int headAt = Regex.Match(html, @"<head[\s>/]", RegexOptions.IgnoreCase) is { Success: true } head ? head.Index : -1;
             // The script goes right after the closing bracket of the first head tag so it runs
             // before the page's own content; a page with no head tag is rejected.
             int insertAt = headAt < 0 ? -1 : html.IndexOf('>', headAt);
