@@ -24,6 +24,10 @@ internal sealed partial class ReaderForm
             if ((newAnchor ?? mark?.Anchor) is { } anchor && (mark?.DocumentId ?? currentId) is { } documentId) DesktopEditNote(mark, documentId, newAnchor is null ? mark?.Version ?? currentVersion : currentVersion, anchor);
             return;
         }
+        // Nothing to edit without a document and an anchor. This returns before any editor field
+        // is set: editorDocumentId stays null, which the discard check and save both treat as
+        // "no editor open", and an editor already open keeps its target.
+        if ((mark?.DocumentId ?? currentId) is null || (newAnchor ?? mark?.Anchor) is null) return;
         editorId = mark?.Id;
         editorDocumentId = mark?.DocumentId ?? currentId;
         // A new anchor means relocation, so the mark is re-pinned to the version now open; without
@@ -31,11 +35,8 @@ internal sealed partial class ReaderForm
         editorVersion = newAnchor is null && mark is not null ? mark.Version : currentVersion;
         editorAnchor = newAnchor ?? mark?.Anchor;
         editorKind = mark?.Kind ?? "note";
-        // Nothing to edit without a document and an anchor; editorDocumentId stays null, which the
-        // discard check and save both treat as "no editor open".
-        if (editorDocumentId is null || editorAnchor is null) return;
         editorKind = "note";
-        noteTitle.Text = mark is null ? $"第{editorAnchor.Page + 1}页笔记" : UnifiedNoteTitle(mark);
+        noteTitle.Text = mark is null ? $"第{editorAnchor!.Page + 1}页笔记" : UnifiedNoteTitle(mark);
         // Index 0 is the "no colour" entry, so palette positions are shifted by one; an unknown
         // colour key gives FindIndex -1, which lands on 0 and keeps Save disabled until a colour
         // is picked.

@@ -75,7 +75,7 @@ internal sealed partial class ReaderForm : Form
             message.Text = readableDocuments.Count == 0 ? "暂无已授权课程，请联系教练。" : "选择文件后点击「打开阅读」，或双击文件行。";
             emptyState.Text=message.Text;
         }
-        catch (Exception error) { ReaderJourney.Record("login_client_failed",IsNetworkFailure(error)?"network":"client-login"); if(IsNetworkFailure(error))api.ReportAnomaly("NETWORK_SYNC","login-network",error.Message,"login_rejected");if(!IsNetworkFailure(error)) ClearReading(error.Message); if(api.Token==null) ShowLogin(error.Message); }
+        catch (Exception error) { ReaderJourney.Record("login_client_failed",IsNetworkFailure(error)?"network":"client-login"); if(IsNetworkFailure(error))api.ReportAnomaly("NETWORK_SYNC","login-network",error.Message,"login_rejected");if(!IsNetworkFailure(error)) ClearReading(error.Message); if(api.Token!=null&&loginPanel.Visible) await api.Logout(); if(api.Token==null) ShowLogin(error.Message); }
         finally { login.Enabled = true; }
     }
     void ShowLogin(string error)

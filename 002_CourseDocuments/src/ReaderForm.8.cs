@@ -99,7 +99,8 @@ internal sealed partial class ReaderForm : Form
   }
   internal async void MarkListKeyDown(object? a,KeyEventArgs e)
   {
-   if(e.KeyCode!=Keys.Enter){return;}
+   // As with a mouse activation, Enter does nothing while a note editor is open.
+   if(e.KeyCode!=Keys.Enter||form.editorDocumentId!=null){return;}
    // Enter is consumed here so the grid does not also move to the next row.
    e.Handled=e.SuppressKeyPress=true;
    form.selectedLearningMark=form.markList.CurrentRow?.Tag as LearningMark;

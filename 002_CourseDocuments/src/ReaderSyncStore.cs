@@ -68,7 +68,7 @@ internal sealed class NoteOutsideClickFilter:IMessageFilter
     /// The codes are left-button, right-button and non-client left-button down; returning false
     /// lets every message through unchanged.
     /// </summary>
-    public bool PreFilterMessage(ref Message m){if(m.Msg is 0x0201 or 0x0204 or 0x0246)clicked(Cursor.Position);return false;}
+    public bool PreFilterMessage(ref Message m){if(m.Msg is 0x0201 or 0x0204 or 0x00A1)clicked(Cursor.Position);return false;}
 }
 internal static class ReaderObsStatus
 {
