@@ -151,8 +151,12 @@ public sealed class ContinuousPagesTests
 		Mouse(pages, "OnMouseDown", MouseButtons.Left, 100, 100);
 		pages.SetViewportOffset(50);
 		Mouse(pages, "OnMouseUp", MouseButtons.Left, 300, 300);
-		Assert.False(pages.ChoosingRegion);
 		Assert.Empty(chosen);
+		// The pick goes on after the scroll, so the next click chooses.
+		Mouse(pages, "OnMouseDown", MouseButtons.Left, 100, 100);
+		Mouse(pages, "OnMouseUp", MouseButtons.Left, 100, 100);
+		Assert.Equal(0, Assert.Single(chosen).Page);
+		Assert.False(pages.ChoosingRegion);
 	}
 
 	[Fact]

@@ -328,8 +328,8 @@ internal sealed class ContinuousPages : Control
         if (offset != ViewportOffset)
         {
             // A drag in progress is dropped on scroll, because its screen coordinates would no
-            // longer match the page it started on.
-            CancelRegionSelection();
+            // longer match the page it started on; the location pick itself goes on.
+            selectionStart = null; selectionBounds = Rectangle.Empty; Capture = false;
             ViewportOffset = offset;
             Invalidate();
         }
