@@ -201,7 +201,8 @@ namespace CourseDocuments
             shell = Encoding.UTF8.GetBytes(Resource("WebReaderShell.html")
                 .Replace("__CONTENT_URI__", contentUri).Replace("__CONFIG__", JsonSerializer.Serialize(new { watermark, strong })));
             Active = true;
-            Visible = true;
+            // The browser starts hidden inside the panel and is shown with the first document.
+            Visible = web.Visible = true;
             BringToFront();
             web.CoreWebView2.Navigate(shellUri);
             // Polls up to 160 times at 50 ms, about 8 seconds, and stops quietly if the reader is
