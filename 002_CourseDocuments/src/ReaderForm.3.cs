@@ -231,7 +231,9 @@ internal sealed partial class ReaderForm : Form
                     PopulateFileList();
                     NotifyRateLimit(rateLimited);
                 }
-                else if (!IsNetworkFailure(exception))
+                // A lost connection is left to the network recovery; a server failure such as a
+                // 503 while the connection stands is shown like any other error.
+                else if (!IsNetworkFailure(exception) || !networkSuspended)
                 {
                     ClearReading(exception.Message);
                     if (ModernDesktop && api.Token != null) desktop?.Send(new { type = "readingError", message = exception.Message });
