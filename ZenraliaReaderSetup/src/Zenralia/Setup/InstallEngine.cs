@@ -12,13 +12,13 @@ internal sealed class InstallEngine
     internal const string ProfileName = "installed-profile.dat";
     internal const string RootName = "installed-root.dat";
     internal const string UninstallerName = "卸载越造阅读器.exe";
-    private string dh;
+    private string publicKey;
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern bool CreateHardLink(string file, string existing, IntPtr attributes);
 
     public InstallEngine(string programRoot, string stateRoot, string publicKey)
     {
-        dh = publicKey;
+        this.publicKey = publicKey;
         this.Root = ValidateRoot(programRoot, stateRoot);
         this.State = Path.GetFullPath(stateRoot);
     }
@@ -88,7 +88,7 @@ internal sealed class InstallEngine
     }
     internal ReaderRelease Release(JsonElement metadata)
     {
-        return ReaderUpdatePackage.VerifyEnvelope(metadata.GetProperty("update"), dh);
+        return ReaderUpdatePackage.VerifyEnvelope(metadata.GetProperty("update"), publicKey);
     }
     internal string Profile(string? portable = null)
     {
@@ -135,12 +135,12 @@ internal sealed class InstallEngine
         NoReparse(dir);
         if (Directory.Exists(dir))
         {
-            try { ReaderUpdatePackage.ValidateInstalled(dir, r, dh); }
+            try { ReaderUpdatePackage.ValidateInstalled(dir, r, publicKey); }
             catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException
                 or JsonException or FormatException or CryptographicException or InvalidOperationException
                 or KeyNotFoundException) { Repair(archive, dir, r, profile); }
         }
-        else ReaderUpdatePackage.Extract(archive, dir, r, dh);
+        else ReaderUpdatePackage.Extract(archive, dir, r, publicKey);
         var installed = Path.Combine(dir, "DorvoRa.exe");
         var promoted = false;
         NoReparse(installed);
@@ -174,7 +174,7 @@ internal sealed class InstallEngine
         var replacement = directory + "." + Guid.NewGuid().ToString("N") + ".repair-pending";
         var backup = directory + "." + Guid.NewGuid().ToString("N") + ".repair-backup";
         try {
-            ReaderUpdatePackage.Extract(archive, replacement, release, dh);
+            ReaderUpdatePackage.Extract(archive, replacement, release, publicKey);
             NoReparse(directory); NoReparse(replacement); NoReparse(backup);
             Directory.Move(directory, backup);
             try {
@@ -226,7 +226,7 @@ internal sealed class InstallEngine
         var release = Release(metadata.RootElement);
         var dir = Path.Combine(Root, "versions", Id(release));
         NoReparse(dir);
-        ReaderUpdatePackage.ValidateInstalled(dir, release, dh);
+        ReaderUpdatePackage.ValidateInstalled(dir, release, publicKey);
         return Path.Combine(dir, release.executable);
     }
 
@@ -249,7 +249,7 @@ internal sealed class InstallEngine
         if (File.Exists(pending)) {
             if (new FileInfo(pending).Length > 32768) throw new InvalidDataException();
             using var d = JsonDocument.Parse(File.ReadAllBytes(pending));
-            _ = ReaderUpdatePackage.VerifyEnvelope(d.RootElement, dh);
+            _ = ReaderUpdatePackage.VerifyEnvelope(d.RootElement, publicKey);
         }
         foreach (var category in new[] { Path.Combine(Root, "versions"), Path.Combine(Root, "updates") }) {
             NoReparse(category);
