@@ -32,11 +32,11 @@ internal static class Program
                 return 0;
             }
             if (args.Length == 1 && args[0] == "--launch") { InstallEngine.Current.Launch(); return 0; }
-            var reader = string.Equals(Path.GetFileName(Environment.ProcessPath), "卸载越造阅读器.exe", StringComparison.OrdinalIgnoreCase);
-            if ((args.Length == 1 && args[0] == "--uninstall") || (args.Length == 0 && reader))
+            var asUninstaller = string.Equals(Path.GetFileName(Environment.ProcessPath), "卸载越造阅读器.exe", StringComparison.OrdinalIgnoreCase);
+            if ((args.Length == 1 && args[0] == "--uninstall") || (args.Length == 0 && asUninstaller))
             {
                 if (MessageBox.Show("卸载越造阅读器？账号记录、笔记、阅读进度及设备凭证将保留。", "卸载越造阅读器", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return 0;
-                var target = reader ? InstallEngine.At(Path.GetDirectoryName(Environment.ProcessPath)!) : InstallEngine.Current;
+                var target = asUninstaller ? InstallEngine.At(Path.GetDirectoryName(Environment.ProcessPath)!) : InstallEngine.Current;
                 target.CheckTarget();
                 var staging = Path.Combine(Path.GetTempPath(), "ZenraliaUninstall-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(staging);
