@@ -46,16 +46,16 @@ internal sealed partial class ReaderForm : Form {
    remoteHistory.Accept("",true,Array.Empty<(string,string,string)>());
    return;
   }
-  var s=ReaderRemoteSession.Current;
+  var session=ReaderRemoteSession.Current;
   // The query state combines token and the Known flag, so a change of token or of query success
   // gives a new key, e.g. "abc:False" after a failed query under token "abc".
-  var query=api.Token+":"+s.Known;
+  var query=api.Token+":"+session.Known;
   if(query!=remoteQueryState) {
    // Recovery is reported only when the previous key was this same token with a failed query; a
    // first successful query under a new token reports nothing.
    var failed=remoteQueryState==api.Token+":False";
    remoteQueryState=query;
-   if(!s.Known) api.ReportAnomaly("REMOTE_DESKTOP","session-query-failed","","none",null,null,null,"REMOTE_QUERY_FAILED");
+   if(!session.Known) api.ReportAnomaly("REMOTE_DESKTOP","session-query-failed","","none",null,null,null,"REMOTE_QUERY_FAILED");
    else if(failed) api.ReportAnomaly("REMOTE_DESKTOP","session-query-recovered","","recovered",null,null,null,"REMOTE_QUERY_RECOVERED");
   }
   var tools=ReaderRemoteTools.Current;
@@ -66,12 +66,12 @@ internal sealed partial class ReaderForm : Form {
   // change is reported once rather than on every tick.
   foreach(var change in remoteHistory.Accept(api.Token,fresh,tools.tools.Select(t=>(t.vendor,t.state,t.reason))))
    api.ReportAnomaly("REMOTE_TOOL",change.Vendor+":"+change.Reason,"","none",null,null,null,change.Diagnostic);
-  var windowsActive=s.Active;
+  var windowsActive=session.Active;
   var vendors=string.Join(",",tools.tools.Where(t=>fresh&&t.state=="active").Select(t=>t.vendor).Distinct());
   // The end of a Windows remote session is reported only on an observed active-to-inactive
   // transition; ticks where the query failed neither report nor overwrite the previous value.
-  if(priorWindowsRemote&&s.Known&&!windowsActive) api.ReportAnomaly("REMOTE_DESKTOP","Windows:连接结束","","none");
-  if(s.Known) priorWindowsRemote=windowsActive;
+  if(priorWindowsRemote&&session.Known&&!windowsActive) api.ReportAnomaly("REMOTE_DESKTOP","Windows:连接结束","","none");
+  if(session.Known) priorWindowsRemote=windowsActive;
   // The incident key covers session state, active vendors and policy, so "allowed" reports repeat
   // only when one of these changes, e.g. "True:X:True:True".
   var state=$"{windowsActive}:{vendors}:{api.ScreenPolicy.Valid}:{api.ScreenPolicy.AllowRemote}";
