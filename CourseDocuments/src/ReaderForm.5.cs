@@ -118,7 +118,7 @@ sealed partial class ReaderForm:Form
             if(source is not null){using var stream=new MemoryStream();source.Save(stream,System.Drawing.Imaging.ImageFormat.Png);
                 desktopCover="data:image/png;base64,"+Convert.ToBase64String(stream.ToArray());}
         }
-        var directories=documents.Nodes.Cast<TreeNode>().Select(n=>{var d=(DirectoryItem)n.Tag!;return new{courseId=d.CourseId,courseTitle=d.CourseTitle,files=readableDocuments.Count(f=>f.CourseId==d.CourseId),categories=n.Nodes.Cast<TreeNode>().Select(c=>{var x=(DirectoryItem)c.Tag!;return new{id=x.CategoryId,title=x.Title,count=x.Files.Count};}).ToArray()};}).ToArray();
+        var directories=documents.Nodes.Cast<TreeNode>().Select(n=>{var d=(DirectoryItem)n.Tag!;return new{courseId=d.CourseId,courseTitle=d.CourseTitle,files=readableDocuments.Count(f=>f.CourseId==d.CourseId),categories=n.Nodes.Cast<TreeNode>().Select(c=>{var category=(DirectoryItem)c.Tag!;return new{id=category.CategoryId,title=category.Title,count=category.Files.Count};}).ToArray()};}).ToArray();
         var documentList=readableDocuments.Select(d=>new{d.Id,d.Title,d.CourseId,d.CategoryId,category=d.DirectoryTitle,format=d.FormatLabel,d.Version,d.Pages,progress=int.Parse(ProgressLabel(d).TrimEnd('%'))}).ToArray();
         var ready=(htmlReader.Active&&htmlReader.State.Ready)||(pages.Visible&&pages.CachedPages>0);
         var navigation=DesktopNoteTargets();
