@@ -201,9 +201,9 @@ sealed partial class ReaderForm:Form
     /// Throws for a missing or non-string property, and for text longer than max characters.
     /// Callers rely on the message being shown to the user.
     /// </summary>
-    static string DesktopString(System.Text.Json.JsonElement c,string name,int max=5000)
+    static string DesktopString(System.Text.Json.JsonElement command,string name,int max=5000)
     {
-        if(!c.TryGetProperty(name,out var value)||value.ValueKind!=System.Text.Json.JsonValueKind.String)throw new Exception("操作参数无效。");
+        if(!command.TryGetProperty(name,out var value)||value.ValueKind!=System.Text.Json.JsonValueKind.String)throw new Exception("操作参数无效。");
         var text=value.GetString()!;
         if(text.Length>max)throw new Exception("输入内容过长。");
         return text;
