@@ -293,10 +293,10 @@ internal sealed partial class ReaderForm : Form
                 lastPreloadPage = currentPage;
                 var plan = ReaderPagePlan.Ordered(currentPage, pageCount, visibleList, preloadDirection);
                 var wanted = plan.ToHashSet();
-                var later = foregroundOnly ? visibleList : plan;
+                var loadOrder = foregroundOnly ? visibleList : plan;
                 pages.Retain(wanted);
                 ReportVisiblePageViews();
-                foreach (var page in later)
+                foreach (var page in loadOrder)
                 {
                     // Without a known source width, the 6400 cap makes the display size the only
                     // limit on reuse.
