@@ -70,7 +70,7 @@ internal static class ReaderRemoteTools {
             if (!roots.TryGetValue(directory, out var found) || started < found.started) roots[directory] = (cached.vendor, started);
         }
         catch { }
-        var residue = new List<ReaderRemoteObservation>();
+        var observations = new List<ReaderRemoteObservation>();
         foreach (var (directory, value) in roots) try {
             // Any vendor without a specific adapter keeps the awaiting-sample status and is
             // reported as unknown.
@@ -98,11 +98,11 @@ internal static class ReaderRemoteTools {
                 // otherwise the state remains unknown.
                 status = confirmed ? "local-desktop-media-live" : (closed && !indeterminate ? "desktop-session-closed" : "no-confirmed-live-desktop");
             } else if (value.vendor == "TeamViewer") status = Recent(directory, "TeamViewer*_Logfile.log").Any(file => file.LastWriteTimeUtc >= value.started && ReaderRemoteEvidence.TeamViewerConnected(Tail(file.FullName))) ? "accepted-log-awaiting-validation" : "activity-adapter-awaiting-sample";
-            residue.Add(new(value.vendor, confirmed ? "active" : status == "desktop-session-closed" ? "inactive" : "unknown", status));
-        } catch { residue.Add(new(value.vendor, "unknown", "status-unavailable")); }
+            observations.Add(new(value.vendor, confirmed ? "active" : status == "desktop-session-closed" ? "inactive" : "unknown", status));
+        } catch { observations.Add(new(value.vendor, "unknown", "status-unavailable")); }
         // Sorting by vendor, state and reason makes the array order stable, so an unchanged result
         // serializes identically and the diagnostic file is not rewritten.
-        return new(Environment.TickCount64, residue.Distinct().OrderBy(t => t.vendor, StringComparer.Ordinal).ThenBy(t => t.state, StringComparer.Ordinal).ThenBy(t => t.reason, StringComparer.Ordinal).ToArray());
+        return new(Environment.TickCount64, observations.Distinct().OrderBy(t => t.vendor, StringComparer.Ordinal).ThenBy(t => t.state, StringComparer.Ordinal).ThenBy(t => t.reason, StringComparer.Ordinal).ToArray());
     }
     /// <summary>
     /// Accepts writes up to 90 s old and up to 2 s in the future to tolerate small clock
@@ -121,7 +121,7 @@ internal static class ReaderRemoteTools {
         try {
             // The process creation time must be within 10 s of the session log's creation time,
             // which rules out a reused PID.
-            return GetProcessTimes(process, out long ignored, out _, out _, out _) && Math.Abs((DateTime.FromFileTimeUtc(ignored) - created).TotalSeconds) < 10;
+            return GetProcessTimes(process, out long creation, out _, out _, out _) && Math.Abs((DateTime.FromFileTimeUtc(creation) - created).TotalSeconds) < 10;
         } finally { CloseHandle(process); }
     }
     static IEnumerable<FileInfo> Recent(string directory, string pattern) => Directory.Exists(directory) ? new DirectoryInfo(directory).EnumerateFiles(pattern, SearchOption.TopDirectoryOnly).OrderByDescending(f => f.LastWriteTimeUtc).Take(8) : Array.Empty<FileInfo>();
