@@ -158,22 +158,22 @@ internal static class ReaderDisplayObservation
 
     private static DisplaySnapshot Collect()
     {
-        const uint querySize = 18;
-        const uint flagsOnly = 2;
+        const uint activePathsVirtualModeAware = 18;
+        const uint activePathsOnly = 2;
         const uint observationRetryLimit = 3;
         const uint nativeListMaxCount = 128;
         const uint nativeModeMaxCount = 1024;
 
-        var flags = querySize;
+        var flags = activePathsVirtualModeAware;
         for (uint attempt = 0; attempt < observationRetryLimit; attempt++)
         {
             var status = GetDisplayConfigBufferSizes(flags, out var pathCount, out var modeCount);
-            // A status of 87 with the richer flag set retries once with flagsOnly; after the
+            // A status of 87 with the richer flag set retries once with activePathsOnly; after the
             // switch, a second 87 falls through to the generic failure branches instead of
             // looping.
-            if (status == 87 && flags != flagsOnly)
+            if (status == 87 && flags != activePathsOnly)
             {
-                flags = flagsOnly;
+                flags = activePathsOnly;
                 continue;
             }
 
@@ -198,9 +198,9 @@ internal static class ReaderDisplayObservation
             status = QueryDisplayConfig(
                 flags, ref pathCount, paths, ref modeCount, modes, IntPtr.Zero);
 
-            if (status == 87 && flags != flagsOnly)
+            if (status == 87 && flags != activePathsOnly)
             {
-                flags = flagsOnly;
+                flags = activePathsOnly;
                 continue;
             }
 
@@ -239,7 +239,7 @@ internal static class ReaderDisplayObservation
                     return Unknown("topology_changing");
                 }
 
-                var name = new BaseType
+                var baseType = new BaseType
                 {
                     type = 6,
                     size = (uint)Marshal.SizeOf<BaseType>(),
@@ -249,8 +249,8 @@ internal static class ReaderDisplayObservation
 
                 // A failed device-info call leaves baseTechnology null, which later turns any
                 // wired classification for that path into "unknown".
-                var baseTechnology = DisplayConfigGetDeviceInfo(ref name) == 0
-                    ? name.technology
+                var baseTechnology = DisplayConfigGetDeviceInfo(ref baseType) == 0
+                    ? baseType.technology
                     : (uint?)null;
 
                 signals.Add(new DisplayPathSignal(
