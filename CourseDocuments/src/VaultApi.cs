@@ -291,7 +291,7 @@ sealed partial class VaultApi : IDisposable
     {
         if (Token == null) return;
         var pendingLogout = Send("/api/reader/logout", new { }); Token = null!; UserName = ""; CloseSync();
-        await IgnoreIdleLogout(pendingLogout);
+        await IgnoreLogoutFailure(pendingLogout);
     }
     public void ExpireIdle()
     {
@@ -299,9 +299,9 @@ sealed partial class VaultApi : IDisposable
         var pending = Send("/api/reader/logout", new { });
         Token = null!; UserName = ""; CloseSync();
         SessionEnded?.Invoke("由于长时间未操作/阅读，为保护资料安全，阅读器自动退出，如需使用，请再次登录");
-        _ = IgnoreIdleLogout(pending);
+        _ = IgnoreLogoutFailure(pending);
     }
-    private static async Task IgnoreIdleLogout(Task<byte[]> pending)
+    private static async Task IgnoreLogoutFailure(Task<byte[]> pending)
     { try { await pending; } catch { } }
     public async Task<JsonDocument> Json(string route)
     {
@@ -455,7 +455,7 @@ sealed partial class VaultApi : IDisposable
         UserName = "";
         CloseSync();
         SessionEnded?.Invoke(reason);
-        _ = IgnoreIdleLogout(pending);
+        _ = IgnoreLogoutFailure(pending);
     }
 
     public Task<byte[]> HtmlAsset(string id, int version, string plan, int chunk, int asset)
