@@ -345,7 +345,7 @@ internal static class ReaderDisplayObservation
                 11 => "eDP",
                 12 => "UDI",
                 13 => "UDI embedded",
-                15 => "Miracast",
+                miracast => "Miracast",
                 16 => "Indirect wired",
                 17 => "Indirect virtual",
                 18 => "USB-C/DP tunnel",
