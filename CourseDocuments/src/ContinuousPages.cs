@@ -154,7 +154,7 @@ internal sealed class ContinuousPages : Control
         // A drag under 5 pixels in either direction becomes a zero-size point anchor at the press
         // location.
         bool point = rect.Width < 5 || rect.Height < 5;
-        var scale = new PageAnchor(selectionPage,
+        var anchor = new PageAnchor(selectionPage,
             Math.Clamp((double)(point ? start.X : rect.Left) / Math.Max(1, Width), 0, 1),
             Math.Clamp((double)((point ? start.Y : rect.Top) - ViewPageTop(selectionPage)) / Math.Max(1, PageHeight(selectionPage)), 0, 1),
             point ? 0 : (double)rect.Width / Math.Max(1, Width),
@@ -163,7 +163,7 @@ internal sealed class ContinuousPages : Control
         // Selection state is cleared before the event is raised, so handlers see the control out
         // of selection mode.
         CancelRegionSelection();
-        RegionChosen?.Invoke(scale);
+        RegionChosen?.Invoke(anchor);
     }
     private void DrawLearningOverlay(Graphics g)
     {
@@ -268,9 +268,9 @@ internal sealed class ContinuousPages : Control
             // A negative scroll-lines setting means one screen per notch, so a screen minus 60
             // pixels of overlap is scrolled; otherwise 48 pixels per line. Example: 3 lines and a
             // delta of 120 scroll 144 pixels.
-            int lines = SystemInformation.MouseWheelScrollLines < 0 ? Parent!.ClientSize.Height - 60 :
+            int pixelsPerNotch = SystemInformation.MouseWheelScrollLines < 0 ? Parent!.ClientSize.Height - 60 :
                 Math.Max(1, SystemInformation.MouseWheelScrollLines) * 48;
-            ScrollBy?.Invoke((int)Math.Round(-e.Delta / 120.0 * lines));
+            ScrollBy?.Invoke((int)Math.Round(-e.Delta / 120.0 * pixelsPerNotch));
             if (e is HandledMouseEventArgs handled) handled.Handled = true;
         }
     }
