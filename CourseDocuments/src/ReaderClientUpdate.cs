@@ -62,10 +62,10 @@ internal static class ReaderClientUpdate
   {
     var executableFull = Path.TrimEndingDirectorySeparator(
       Path.GetFullPath(executableDirectory));
-    var result = Path.GetDirectoryName(executableFull);
-    var owner = result == null ? null : Path.GetDirectoryName(result);
+    var parent = Path.GetDirectoryName(executableFull);
+    var owner = parent == null ? null : Path.GetDirectoryName(parent);
     if (owner == null ||
-      Path.GetFileName(result) is not ("versions" or "updates") ||
+      Path.GetFileName(parent) is not ("versions" or "updates") ||
       !System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(executableFull),
         @"^\d+\.\d+\.\d+-[a-f0-9]{12}$") ||
       !File.Exists(Path.Combine(owner, "active.json")))
@@ -81,9 +81,9 @@ internal static class ReaderClientUpdate
     }
     var updates = Path.Combine(owner, "updates");
     foreach (var p in new[] { executableFull, updates })
-      for (var x = p; x != null; x = Path.GetDirectoryName(x))
-        if ((File.Exists(x) || Directory.Exists(x)) &&
-            (File.GetAttributes(x) & FileAttributes.ReparsePoint) != 0)
+      for (var ancestor = p; ancestor != null; ancestor = Path.GetDirectoryName(ancestor))
+        if ((File.Exists(ancestor) || Directory.Exists(ancestor)) &&
+            (File.GetAttributes(ancestor) & FileAttributes.ReparsePoint) != 0)
           throw new IOException("安装位置包含链接。");
     var pointer = Path.Combine(owner, "active.json");
     // The pointer is capped at 64 KiB, and its envelope must pass the signature check before the
@@ -245,9 +245,9 @@ internal static class ReaderClientUpdate
       {
         // Before the invalid directory is renamed, the path is checked again for links so the move
         // cannot be redirected. The old content is kept as a uniquely named backup.
-        for (var q = versionDirectory;
-          q != null; q = Path.GetDirectoryName(q))
-          if ((File.GetAttributes(q) & FileAttributes.ReparsePoint) != 0)
+        for (var ancestor = versionDirectory;
+          ancestor != null; ancestor = Path.GetDirectoryName(ancestor))
+          if ((File.GetAttributes(ancestor) & FileAttributes.ReparsePoint) != 0)
             throw new IOException("更新位置包含链接，请从官网重新安装。");
         Directory.Move(versionDirectory,
           versionDirectory + "-" + Guid.NewGuid().ToString("N") +
