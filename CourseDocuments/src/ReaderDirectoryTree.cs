@@ -135,9 +135,9 @@ internal sealed class ReaderDirectoryTree : TreeView
         // The count is shown only for nodes tagged with a DirectoryItem; other nodes get an empty
         // badge.
         string count = node.Tag is DirectoryItem item ? item.Files.Count.ToString() : "";
-        int badgeWidth = Px(36), x2 = folderX + Px(24);
+        int badgeWidth = Px(36), textX = folderX + Px(24);
         // The name width is clamped at zero so narrow rows do not produce a negative rectangle.
-        TextRenderer.DrawText(e.Graphics, node.Text, Font, new Rectangle(x2, row.Top, Math.Max(0, row.Width - x2 - badgeWidth), row.Height),
+        TextRenderer.DrawText(e.Graphics, node.Text, Font, new Rectangle(textX, row.Top, Math.Max(0, row.Width - textX - badgeWidth), row.Height),
             selected ? AccentColor : Color.FromArgb(68, 68, 68),
             TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         TextRenderer.DrawText(e.Graphics, count, Font, new Rectangle(Math.Max(0, row.Width - badgeWidth), row.Top, badgeWidth - Px(10), row.Height),
