@@ -52,7 +52,7 @@ internal sealed class ReaderAnomalyJournal
         try { payload = JsonSerializer.SerializeToUtf8Bytes(items); File.WriteAllBytes(temp, ProtectedData.Protect(payload, null, DataProtectionScope.CurrentUser)); File.Move(temp, file, true); }
         finally { if (payload != null) CryptographicOperations.ZeroMemory(payload); if (File.Exists(temp)) File.Delete(temp); }
     }
-    public int Count { get { lock (gate) { using var l = Lease(); return Read().Count; } } }
+    public int Count { get { lock (gate) { using var lease = Lease(); return Read().Count; } } }
     public void Record(string type, string code, string? message, string outcome, string origin, string ticket = "", JsonElement? policy = null, string? relatedId = null, string? responseMessage = null, JsonElement? evidence = null, string? diagnosticCode = null)
     {
         try { lock (gate) {
@@ -63,7 +63,7 @@ internal sealed class ReaderAnomalyJournal
             // within 30 seconds are suppressed.
             var key = origin + "\n" + ticket + "\n" + type + "\n" + code + "\n" + outcome + "\n" + message + "\n" + responseMessage + "\n" + evidence?.GetRawText() + "\n" + diagnosticCode;
             if (recent.TryGetValue(key, out var ticks) && Environment.TickCount64 - ticks < 30000) return;
-            using var l = Lease(); var items = Read(); var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            using var lease = Lease(); var items = Read(); var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             // Drops entries older than 30 days (2592000000 ms). Negative timestamps are left
             // alone.
             items.RemoveAll(i => i.occurredAt >= 0 && i.occurredAt < now - 2592000000L);
