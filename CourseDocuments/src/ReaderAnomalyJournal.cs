@@ -123,8 +123,7 @@ internal sealed class ReaderAnomalyJournal
             // Acknowledgements are capped at 16 KiB before parsing.
             if (acknowledgement.Length > 16 * 1024) throw new IOException("Invalid incident acknowledgement");
             using var document = JsonDocument.Parse(acknowledgement);
-            var acceptedElement = document.RootElement.GetProperty("accepted");
-            var accepted = acceptedElement.EnumerateArray().Select(x => x.GetString()).ToHashSet();
+            var accepted = document.RootElement.GetProperty("accepted").EnumerateArray().Select(x => x.GetString()).ToHashSet();
             // If the server acknowledges any id outside this batch, the whole acknowledgement is
             // rejected and nothing is removed.
             if (accepted.Any(id => !batch.Any(b => b.id == id))) throw new IOException("Invalid incident acknowledgement");
