@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms.VisualStyles;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using static ReaderWindow;
 
 namespace CourseDocuments;
 

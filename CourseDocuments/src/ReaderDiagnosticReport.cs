@@ -3,7 +3,6 @@ using System.Text.Json.Serialization;
 using System.Windows.Forms.VisualStyles;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using static ReaderWindow;
 
 namespace CourseDocuments;
 
