@@ -393,16 +393,16 @@ sealed partial class ReaderForm : Form
 
         void CanvasZoomRequested(int direction) => ChangePageZoom(direction);
 
-        void Canvas_Resize(object? a, EventArgs b) {
+        void Canvas_Resize(object? sender, EventArgs e) {
             FitPages();
             QueueVisiblePages();
         }
 
-        void Canvas_Scroll(object? a, ScrollEventArgs b) => QueueVisiblePages();
+        void Canvas_Scroll(object? sender, ScrollEventArgs e) => QueueVisiblePages();
 
-        void Canvas_MouseWheel(object? a, MouseEventArgs b) => QueueVisiblePages();
+        void Canvas_MouseWheel(object? sender, MouseEventArgs e) => QueueVisiblePages();
 
-        async void HtmlTimer_Tick(object? a, EventArgs b) => await PollHtml();
+        async void HtmlTimer_Tick(object? sender, EventArgs e) => await PollHtml();
 
         async void BackRequested()
         {
@@ -414,9 +414,9 @@ sealed partial class ReaderForm : Form
             else ReturnToFiles();
         }
 
-        async void Login_Click(object? a, EventArgs b) => await LoginAndLoad();
+        async void Login_Click(object? sender, EventArgs e) => await LoginAndLoad();
 
-        async void Logout_Click(object? a, EventArgs b)
+        async void Logout_Click(object? sender, EventArgs e)
         {
             if (!ConfirmDiscardLearning()) return;
             try { RecordReadingProgress(); await FlushLearningProgress(); await api.Logout(); }
@@ -424,29 +424,29 @@ sealed partial class ReaderForm : Form
             finally { timer.Stop(); ClearReading("已退出登录"); documents.Nodes.Clear(); readableDocuments.Clear(); ShowLogin(""); }
         }
 
-        async void Refresh_Click(object? a, EventArgs b)
+        async void Refresh_Click(object? sender, EventArgs e)
         {
             try { await RefreshLearning(); await LoadCatalog(); }
             catch (Exception ex) { ClearReading(ex.Message); if (api.Token is null) ShowLogin(ex.Message); }
         }
 
-        void Documents_AfterSelect(object? a, TreeViewEventArgs e)
+        void Documents_AfterSelect(object? sender, TreeViewEventArgs e)
         {
             if (!documents.TogglingExpansion && e.Node?.Tag is DirectoryItem node) ShowDirectory(node, false);
         }
 
-        void Documents_NodeMouseClick(object? a, TreeNodeMouseClickEventArgs e)
+        void Documents_NodeMouseClick(object? sender, TreeNodeMouseClickEventArgs e)
         {
             if (e.Node?.Tag is DirectoryItem node) ShowDirectory(node, false);
         }
 
-        async void Timer_Tick(object? a, EventArgs b) => await CheckAuthorization(true, true);
+        async void Timer_Tick(object? sender, EventArgs e) => await CheckAuthorization(true, true);
 
-        void ScreenStateChanged(object? a, EventArgs b) => ApplyScreenProtection();
+        void ScreenStateChanged(object? sender, EventArgs e) => ApplyScreenProtection();
 
         #endregion
 
-        async void ReaderForm_FormClosing(object? a, FormClosingEventArgs e)
+        async void ReaderForm_FormClosing(object? sender, FormClosingEventArgs e)
         {
             if (learningClosing) return; // 已确认必要保存，不应重复拦截窗口关闭。
             if (!CanCloseLearning()) { e.Cancel = true; return; }
@@ -457,7 +457,7 @@ sealed partial class ReaderForm : Form
             learningClosing = true; Close();
         }
 
-        void ReaderForm_FormClosed(object? a, FormClosedEventArgs b)
+        void ReaderForm_FormClosed(object? sender, FormClosedEventArgs e)
         {
             // Incrementing generation makes in-flight page reports and opening traces ignore their
             // results.

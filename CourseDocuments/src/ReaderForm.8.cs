@@ -37,7 +37,7 @@ internal sealed partial class ReaderForm : Form
  {
   public ReaderForm form;
   public Panel body;
-  internal void CloseDrawer(object? a,EventArgs b)
+  internal void CloseDrawer(object? sender,EventArgs e)
   {
    // Closing is abandoned when the user declines to discard unsaved note edits, leaving the editor
    // and drawer open.
@@ -49,7 +49,7 @@ internal sealed partial class ReaderForm : Form
    form.learningDrawer.Visible=false;
    form.ShowMarkDetails();
   }
-  internal void PaintMarkCell(object? a,DataGridViewCellPaintingEventArgs e)
+  internal void PaintMarkCell(object? sender,DataGridViewCellPaintingEventArgs e)
   {
    // Only body cells of the first column get the colour bar; header rows (index -1) and other
    // columns keep default painting.
@@ -70,18 +70,18 @@ internal sealed partial class ReaderForm : Form
   /// Index 0 of the colour list is not a usable choice, so saving stays disabled until another
   /// entry is picked.
   /// </summary>
-  internal void NoteColorChanged(object? a,EventArgs b){form.saveNote.Enabled=form.noteColor.SelectedIndex>0;}
-  internal void FirstFilterChanged(object? a,EventArgs b){form.PopulateLearningMarks();}
-  internal void SecondFilterChanged(object? a,EventArgs b){form.PopulateLearningMarks();}
-  internal void ThirdFilterChanged(object? a,EventArgs b){form.PopulateLearningMarks();}
+  internal void NoteColorChanged(object? sender,EventArgs e){form.saveNote.Enabled=form.noteColor.SelectedIndex>0;}
+  internal void FirstFilterChanged(object? sender,EventArgs e){form.PopulateLearningMarks();}
+  internal void SecondFilterChanged(object? sender,EventArgs e){form.PopulateLearningMarks();}
+  internal void ThirdFilterChanged(object? sender,EventArgs e){form.PopulateLearningMarks();}
   /// <summary>
   /// Drawer width is 45% of the body, clamped between MarkUiSize(300) and MarkUiSize(380); an
   /// 800-pixel body gives 360 before scaling, so the max/min order keeps the upper bound winning
   /// when the floor exceeds it.
   /// </summary>
-  internal void BodyResized(object? a,EventArgs b){form.learningDrawer.Width=Math.Min(form.MarkUiSize(380),Math.Max(form.MarkUiSize(300),(int)(body.ClientSize.Width*.45)));form.RefreshMarkDrawerLayout();}
-  internal void DrawerResized(object? a,EventArgs b){form.RefreshMarkDrawerLayout();}
-  internal void MarkSelectionChanged(object? a,EventArgs b)
+  internal void BodyResized(object? sender,EventArgs e){form.learningDrawer.Width=Math.Min(form.MarkUiSize(380),Math.Max(form.MarkUiSize(300),(int)(body.ClientSize.Width*.45)));form.RefreshMarkDrawerLayout();}
+  internal void DrawerResized(object? sender,EventArgs e){form.RefreshMarkDrawerLayout();}
+  internal void MarkSelectionChanged(object? sender,EventArgs e)
   {
    // Selection events raised while the list is being repopulated, or while a note editor is open,
    // must not change the selected mark or the details pane would swap under the editor.
@@ -89,7 +89,7 @@ internal sealed partial class ReaderForm : Form
    form.selectedLearningMark=form.markList.SelectedRows.Count>0?form.markList.SelectedRows[0].Tag as LearningMark:null;
    form.ShowMarkDetails();
   }
-  internal async void MarkCellActivated(object? a,DataGridViewCellEventArgs e)
+  internal async void MarkCellActivated(object? sender,DataGridViewCellEventArgs e)
   {
    // Header activations and activations during editing are ignored.
    if(e.RowIndex<0||form.editorDocumentId!=null){return;}
@@ -97,7 +97,7 @@ internal sealed partial class ReaderForm : Form
    form.ShowMarkDetails();
    await form.LearningAction(()=>form.JumpToMark(form.selectedLearningMark));
   }
-  internal async void MarkListKeyDown(object? a,KeyEventArgs e)
+  internal async void MarkListKeyDown(object? sender,KeyEventArgs e)
   {
    // As with a mouse activation, Enter does nothing while a note editor is open.
    if(e.KeyCode!=Keys.Enter||form.editorDocumentId!=null){return;}
@@ -107,23 +107,23 @@ internal sealed partial class ReaderForm : Form
    form.ShowMarkDetails();
    await form.LearningAction(()=>form.JumpToMark(form.selectedLearningMark));
   }
-  internal async void SaveNoteClicked(object? a,EventArgs b)
+  internal async void SaveNoteClicked(object? sender,EventArgs e)
   {
    await form.LearningAction(form.SaveNoteEditor);
   }
-  internal void CancelNoteClicked(object? a,EventArgs b)
+  internal void CancelNoteClicked(object? sender,EventArgs e)
   {
    if(!form.ConfirmDiscardLearning()){return;}
    form.editorDocumentId=null;
    form.noteEditor.Visible=false;
    form.ShowMarkDetails();
   }
-  internal void EditClicked(object? a,EventArgs b)
+  internal void EditClicked(object? sender,EventArgs e)
   {
    if(form.selectedLearningMark==null||!form.ConfirmDiscardLearning()){return;}
    form.BeginNoteEditor(form.selectedLearningMark,null);
   }
-  internal async void JumpClicked(object? a,EventArgs b)
+  internal async void JumpClicked(object? sender,EventArgs e)
   {
    await form.LearningAction(()=>form.JumpToMark(form.selectedLearningMark));
   }
@@ -146,11 +146,11 @@ internal sealed partial class ReaderForm : Form
    form.relocatingId=m.Id;
    await form.BeginNoteSelection(true);
   }
-  internal async void RelocateClicked(object? a,EventArgs b)
+  internal async void RelocateClicked(object? sender,EventArgs e)
   {
    await form.LearningAction(RelocateSelectedMark);
   }
-  internal async void DeleteClicked(object? a,EventArgs b)
+  internal async void DeleteClicked(object? sender,EventArgs e)
   {
    await form.LearningAction(DeleteSelectedMark);
   }
@@ -178,12 +178,12 @@ internal sealed partial class ReaderForm : Form
   /// <summary>
   /// The server field is shown only while the connection option is checked.
   /// </summary>
-  internal void ConnectionToggled(object? a,EventArgs b){form.server.Visible=connection.Checked;}
+  internal void ConnectionToggled(object? sender,EventArgs e){form.server.Visible=connection.Checked;}
   /// <summary>
   /// The card is centred in the login panel but clamped at 0 so it never moves past the top-left
   /// edge when the panel is smaller than the card.
   /// </summary>
-  internal void CenterLoginCard(object? a,EventArgs b){loginCard.Location=new(Math.Max(0,(form.loginPanel.Width-loginCard.Width)/2),Math.Max(0,(form.loginPanel.Height-loginCard.Height)/2));}
+  internal void CenterLoginCard(object? sender,EventArgs e){loginCard.Location=new(Math.Max(0,(form.loginPanel.Width-loginCard.Width)/2),Math.Max(0,(form.loginPanel.Height-loginCard.Height)/2));}
  }
  /// <summary>
  /// Rebuilds the mark list from the search text (title and text), the current-document box and
