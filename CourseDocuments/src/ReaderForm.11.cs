@@ -138,7 +138,7 @@ internal sealed partial class ReaderForm : Form
         }
     }
 
-    private async Task HandleNotePopoverCommand(JsonElement c)
+    private async Task HandleNotePopoverCommand(JsonElement command)
     {
         var saving = false;
         try
@@ -148,15 +148,15 @@ internal sealed partial class ReaderForm : Form
                 // Commands carrying a stale or missing session token are ignored, so an older
                 // popup page cannot act on the current note; an empty session never matches,
                 // because no popup is open.
-                if (!c.TryGetProperty("session", out var session) || session.ValueKind != JsonValueKind.String
+                if (!command.TryGetProperty("session", out var session) || session.ValueKind != JsonValueKind.String
                     || session.GetString() != notePopupSession || notePopupSession.Length == 0)
                 {
                     return;
                 }
-                var action = DesktopString(c, "action", 20);
+                var action = DesktopString(command, "action", 20);
                 if (action == "size")
                 {
-                    var height = c.GetProperty("height").GetDouble();
+                    var height = command.GetProperty("height").GetDouble();
                     if (double.IsFinite(height) && height > 0)
                     {
                         // Popup height reported by the page is clamped to 130–560 pixels; a
@@ -169,7 +169,7 @@ internal sealed partial class ReaderForm : Form
                 }
                 if (action == "dirty")
                 {
-                    desktopDirty = c.GetProperty("value").GetBoolean();
+                    desktopDirty = command.GetProperty("value").GetBoolean();
                     desktop?.Send(new { type = "popupState", id = desktopMark?.Id, dirty = desktopDirty });
                     return;
                 }
@@ -190,7 +190,7 @@ internal sealed partial class ReaderForm : Form
                 }
                 if (action == "close" || action == "cancel")
                 {
-                    var discard = c.TryGetProperty("discard", out var discardValue) && discardValue.ValueKind == JsonValueKind.True;
+                    var discard = command.TryGetProperty("discard", out var discardValue) && discardValue.ValueKind == JsonValueKind.True;
                     // Closing with unsaved changes asks the page to confirm first; only a repeat
                     // carrying discard=true actually throws the edits away.
                     if (desktopDirty && !discard)
@@ -242,17 +242,17 @@ internal sealed partial class ReaderForm : Form
                 {
                     throw new Exception("不支持的笔记操作。");
                 }
-                var color = DesktopString(c, "color", 12);
+                var color = DesktopString(command, "color", 12);
                 if (!markColors.Any(x => x.Item1 == color))
                 {
                     throw new Exception("请选择书签颜色。");
                 }
-                var title = DesktopString(c, "title", 120);
+                var title = DesktopString(command, "title", 120);
                 var body = new Dictionary<string, object>
                 {
                     { "kind", "note" },
                     { "title", string.IsNullOrWhiteSpace(title) ? $"第{desktopAnchor.Page + 1}页笔记" : title },
-                    { "text", DesktopString(c, "text", 5000) },
+                    { "text", DesktopString(command, "text", 5000) },
                     { "color", color },
                     { "category", desktopMark?.Category ?? "" },
                 };

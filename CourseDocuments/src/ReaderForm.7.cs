@@ -474,9 +474,9 @@ sealed partial class ReaderForm : Form
 
         bool IsDesktopMark(LearningMark m) => m.Id == desktopMark!.Id;
 
-        void ReadingContextChoice(JsonElement c)
+        void ReadingContextChoice(JsonElement command)
     {
-        if (!c.TryGetProperty("session", out var session) || session.ValueKind != JsonValueKind.String || session.GetString() != readingContextSession || !c.TryGetProperty("choice", out var choiceNode) || choiceNode.ValueKind != JsonValueKind.String) return;
+        if (!command.TryGetProperty("session", out var session) || session.ValueKind != JsonValueKind.String || session.GetString() != readingContextSession || !command.TryGetProperty("choice", out var choiceNode) || choiceNode.ValueKind != JsonValueKind.String) return;
         string choice = choiceNode.GetString()!; if (choice is not ("close" or "note" or "resume")) return;
         CloseReadingContext();
         if (choice != "close") desktop?.Send(new { type = "contextChoice", session = readingContextSession, choice });
