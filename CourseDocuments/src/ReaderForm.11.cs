@@ -243,7 +243,7 @@ internal sealed partial class ReaderForm : Form
                     throw new Exception("不支持的笔记操作。");
                 }
                 var color = DesktopString(command, "color", 12);
-                if (!markColors.Any(x => x.Item1 == color))
+                if (!markColors.Any(x => x.Key == color))
                 {
                     throw new Exception("请选择书签颜色。");
                 }
