@@ -121,9 +121,9 @@ sealed partial class ReaderForm : Form
     {
         if (htmlReader.Active && currentId is not null && pageCount > 0 && ValidHtmlAnchor(htmlReader.State.Furthest))
         {
-            var h = htmlReader.State.Furthest; QueueLearningProgress(h);
+            var furthest = htmlReader.State.Furthest; QueueLearningProgress(furthest);
             // Progress is (page + fraction) / pageCount; e.g. page 4 at 0.5 of 10 pages gives 45%.
-            int percent = Math.Clamp((int)Math.Floor((h.Page + h.Y) * 100.0 / pageCount), 0, 100);
+            int percent = Math.Clamp((int)Math.Floor((furthest.Page + furthest.Y) * 100.0 / pageCount), 0, 100);
             try { readingProgress.Record(progressAccount, currentId, currentVersion, percent); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CryptographicException) { message.Text = "阅读进度暂未保存。"; }
             return;
         }
