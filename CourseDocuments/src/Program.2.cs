@@ -131,7 +131,7 @@ internal sealed partial class ReaderForm
         var id = currentId;
         // id and generation are captured so every wait below can stop once the user opens another
         // document or the view reloads.
-        var g = generation;
+        var startGeneration = generation;
         if (htmlReader.Active) { await htmlReader.ScrollToAnchor(HtmlDisplayAnchor(anchor), highlight); await PollHtml(); return; }
         // One 20-second budget covers both waiting for the canvas and waiting for page images.
         var deadline = Environment.TickCount64 + 20000;
@@ -140,7 +140,7 @@ internal sealed partial class ReaderForm
         // against a collapsed view.
         while (!canvas.Visible || canvas.ClientSize.Width < 160 || canvas.ClientSize.Height < 120 || (ModernDesktop && !desktopViewport.Visible))
         {
-             if (IsDisposed || currentId != id || generation != g) return;
+             if (IsDisposed || currentId != id || generation != startGeneration) return;
              // Retry backoff, offline state or a modal dialog end navigation quietly instead of
              // spinning until the deadline.
              if (api.ContentRetrySeconds > 0 || api.NetworkUnavailable || desktopDialog) return;
@@ -166,7 +166,7 @@ internal sealed partial class ReaderForm
                 QueueVisiblePages();
                 // Waits until every page in the viewport (offset by the 20 px margin) has an
                 // image.
-                while (currentId == id && generation == g && (canvas.ClientSize.Width < 160 || canvas.ClientSize.Height < 120 || pages.VisiblePages(Math.Max(0, -canvas.AutoScrollPosition.Y - 20), canvas.ClientSize.Height).Any(p => pages.ImageAt(p) is null)))
+                while (currentId == id && generation == startGeneration && (canvas.ClientSize.Width < 160 || canvas.ClientSize.Height < 120 || pages.VisiblePages(Math.Max(0, -canvas.AutoScrollPosition.Y - 20), canvas.ClientSize.Height).Any(p => pages.ImageAt(p) is null)))
                 {
                     if (api.ContentRetrySeconds > 0 || api.NetworkUnavailable || desktopDialog) return;
                     if (Environment.TickCount64 >= deadline) throw new Exception("页面暂时未能加载，请返回课程后重试；原笔记和阅读进度已保留。");
@@ -174,9 +174,9 @@ internal sealed partial class ReaderForm
                     // second one.
                     if (loading) pendingPages = true; else await LoadVisiblePages(true);
                     await Task.Delay(15);
-                    if (IsDisposed || currentId != id || generation != g) return;
+                    if (IsDisposed || currentId != id || generation != startGeneration) return;
                 }
-                if (currentId != id || generation != g) return;
+                if (currentId != id || generation != startGeneration) return;
             }
             FitPages();
             currentPage = pages.PageAt(Math.Max(0, -canvas.AutoScrollPosition.Y - 20));
