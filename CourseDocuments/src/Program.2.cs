@@ -195,8 +195,8 @@ internal sealed partial class ReaderForm
         pages.SetReadingResume(CurrentReadingResume() is { Anchor.Space: "pages" } resume ? resume.Anchor : null);
         if (htmlReader.Active)
         {
-            var instant = CurrentReadingResume();
-            htmlReader.Marks(localMarks.Select(m => m with { Anchor = HtmlDisplayAnchor(m.Anchor) }), instant is null ? null : HtmlDisplayAnchor(instant.Anchor));
+            var readingResume = CurrentReadingResume();
+            htmlReader.Marks(localMarks.Select(m => m with { Anchor = HtmlDisplayAnchor(m.Anchor) }), readingResume is null ? null : HtmlDisplayAnchor(readingResume.Anchor));
         }
     }
     private async Task RefreshLearning()
