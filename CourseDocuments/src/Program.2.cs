@@ -331,7 +331,7 @@ internal sealed partial class ReaderForm
     {
         if (ModernDesktop)
         {
-            if (learningState.Marks.FirstOrDefault(m => m.Id == id && m.DocumentId == currentId && m.Version == currentVersion && MarkPositionCompatible(m)) is { } native) QueueNotePopover(native, native.DocumentId, native.Version, native.Anchor, false);
+            if (learningState.Marks.FirstOrDefault(m => m.Id == id && m.DocumentId == currentId && m.Version == currentVersion && MarkPositionCompatible(m)) is { } mark) QueueNotePopover(mark, mark.DocumentId, mark.Version, mark.Anchor, false);
             return;
         }
         // Marks needing relocation are not opened, and an unsaved editor can veto.
