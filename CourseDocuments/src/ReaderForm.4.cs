@@ -194,7 +194,7 @@ internal sealed partial class ReaderForm : Form {
   close.Click+=handlers.CloseDrawer;
   markList.CellPainting+=handlers.PaintMarkCell;
   noteColor.SelectedIndexChanged+=handlers.NoteColorChanged;
-  markSearch.TextChanged+=handlers.FirstFilterChanged;currentMarksOnly.CheckedChanged+=handlers.SecondFilterChanged;markKindFilter.SelectedIndexChanged+=handlers.ThirdFilterChanged;
+  markSearch.TextChanged+=handlers.MarkSearchChanged;currentMarksOnly.CheckedChanged+=handlers.CurrentMarksOnlyChanged;markKindFilter.SelectedIndexChanged+=handlers.MarkKindFilterChanged;
   body.Resize+=handlers.BodyResized;learningDrawer.Resize+=handlers.DrawerResized;
   markList.SelectionChanged+=handlers.MarkSelectionChanged;markList.CellDoubleClick+=handlers.MarkCellActivated;markList.KeyDown+=handlers.MarkListKeyDown;
   saveNote.Click+=handlers.SaveNoteClicked;cancelNote.Click+=handlers.CancelNoteClicked;

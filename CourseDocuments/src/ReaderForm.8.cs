@@ -71,9 +71,9 @@ internal sealed partial class ReaderForm : Form
   /// entry is picked.
   /// </summary>
   internal void NoteColorChanged(object? sender,EventArgs e){form.saveNote.Enabled=form.noteColor.SelectedIndex>0;}
-  internal void FirstFilterChanged(object? sender,EventArgs e){form.PopulateLearningMarks();}
-  internal void SecondFilterChanged(object? sender,EventArgs e){form.PopulateLearningMarks();}
-  internal void ThirdFilterChanged(object? sender,EventArgs e){form.PopulateLearningMarks();}
+  internal void MarkSearchChanged(object? sender,EventArgs e){form.PopulateLearningMarks();}
+  internal void CurrentMarksOnlyChanged(object? sender,EventArgs e){form.PopulateLearningMarks();}
+  internal void MarkKindFilterChanged(object? sender,EventArgs e){form.PopulateLearningMarks();}
   /// <summary>
   /// Drawer width is 45% of the body, clamped between MarkUiSize(300) and MarkUiSize(380); an
   /// 800-pixel body gives 360 before scaling, so the max/min order keeps the upper bound winning
