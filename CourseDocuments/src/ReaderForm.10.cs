@@ -21,7 +21,7 @@ internal sealed partial class ReaderForm : Form
     /// result message so the page can pair replies with requests. A missing or non-integer "seq"
     /// becomes 0. Any exception becomes a result with ok = false and the exception message.
     /// </summary>
-    private async Task Desktop(JsonElement request)
+    private async Task HandleDesktopCommand(JsonElement request)
     {
         var needLayoutSync = false;
         int seq = request.TryGetProperty("seq", out var seqElement) && seqElement.TryGetInt32(out var value) ? value : 0;

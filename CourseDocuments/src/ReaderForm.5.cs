@@ -19,7 +19,7 @@ sealed partial class ReaderForm:Form
         htmlReader.Parent?.Controls.Remove(htmlReader);
         desktopViewport.Controls.Add(canvas);desktopViewport.Controls.Add(htmlReader);
         Controls.Add(desktopViewport);desktopViewport.BringToFront();
-        desktop.Command+=async command=>await Desktop(command);
+        desktop.Command+=async command=>await HandleDesktopCommand(command);
         desktopTimer.Tick+=(_,_)=>SyncDesktop();
         // A start failure is shown in the window title. Cleanup runs last and only after the timer
         // and first sync.
