@@ -1,5 +1,5 @@
 // Stands in for the course-vault server's learning records (VaultApi.PostJson and its sync queue; LearningState, LearningMark and
-// LearningProgress in Program.4.cs): per user progress, notes and resume points, answered from
+// LearningProgress in LearningState.cs): per user progress, notes and resume points, answered from
 // GET /api/reader/learning. Each write carries a clientMutationId; a repeat gets the first answer again.
 using System.Text.Json;
 
