@@ -1,281 +1,219 @@
 using System.Diagnostics;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using System.Text.RegularExpressions;
-using System.Windows.Forms;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using CourseDocuments;
+using Microsoft.Win32;
 
 namespace Zenralia.Setup;
-
-internal static class MachineAttestation
+internal static class Program
 {
-    internal const string KeyName = "ZenraliaReader.AIK.Machine.v1.SHA256";
-    internal const string Provider = "Microsoft Platform Crypto Provider";
-    internal const string Root = "870C7A35CEAB3D59979F2C6A524042D404CB71518004350925FB2CED79A999DA";
-    internal static bool Usable(X509Certificate2 certificate, Action<string>? diagnostic = null)
+    private const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ZenraliaReader";
+    [STAThread] private static int Main(string[] args)
     {
-        if (!certificate.HasPrivateKey ||
-            certificate.NotBefore.ToUniversalTime() > DateTime.UtcNow ||
-            certificate.NotAfter.ToUniversalTime() < DateTime.UtcNow.AddDays(30) ||
-            !certificate.Extensions.OfType<X509EnhancedKeyUsageExtension>().Any(e =>
-                e.EnhancedKeyUsages.Cast<Oid>().Any(o => o.Value == "2.23.133.8.3"))) return false;
+        if (args.Length == 2 && args[0] == "--enroll-machine")
+        {
+            try { return MachineAttestation.Enroll(args[1]); }
+            catch { return 13; }
+        }
+        ApplicationConfiguration.Initialize();
         try
         {
-            using var key = certificate.GetRSAPrivateKey();
-            if (key is not RSACng cng ||
-                cng.Key.Provider?.Provider != Provider ||
-                key.KeySize < 2048)
+            if (args.Length == 1 && args[0] == "--verify-package")
             {
-                diagnostic?.Invoke("AIK_PROVIDER");
-                return false;
-            }
-            using var chain = new X509Chain();
-            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-            chain.ChainPolicy.DisableCertificateDownloads = true;
-            chain.Build(certificate);
-            if (chain.ChainElements.Count < 2)
-            {
-                diagnostic?.Invoke("AIK_CHAIN_MISSING");
-                return false;
-            }
-            var root = chain.ChainElements[^1].Certificate;
-            if (Convert.ToHexString(SHA256.HashData(root.RawData)) != Root)
-            {
-                diagnostic?.Invoke("AIK_ROOT_UNTRUSTED");
-                return false;
-            }
-            chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-            chain.ChainPolicy.CustomTrustStore.Add(root);
-            if (!chain.Build(certificate))
-            {
-                diagnostic?.Invoke("AIK_CHAIN_" + string.Join("_", chain.ChainStatus.Select(s => s.Status)));
-                return false;
-            }
-            using var probe = ProbeKey();
-            try
-            {
-                var claim = CourseDocuments.TpmClaim.Create(
-                    probe, cng.Key, RandomNumberGenerator.GetBytes(32));
-                using var rsa = certificate.GetRSAPublicKey();
-                var ok = ValidSignature(claim, rsa);
-                if (!ok) diagnostic?.Invoke("AIK_SIGNATURE");
-                return ok;
-            }
-            finally { probe.Delete(); }
-        }
-        catch (Exception exception) when (
-            exception is CryptographicException or ExternalException or PlatformNotSupportedException)
-        {
-            diagnostic?.Invoke("AIK_NATIVE_" + exception.HResult.ToString("X8"));
-            return false;
-        }
-    }
-    internal static bool ValidSignature(byte[] claim, RSA rsa)
-    {
-        if (claim.Length < 24 || BitConverter.ToUInt32(claim, 0) != 0x4b41_5741 ||
-            BitConverter.ToUInt32(claim, 4) != 1 || BitConverter.ToInt32(claim, 8) != 24)
-            return false;
-        var hash = BitConverter.ToInt32(claim, 12);
-        var signature = BitConverter.ToInt32(claim, 16);
-        var proof = BitConverter.ToInt32(claim, 20);
-        if (hash < 1 || signature != rsa.KeySize / 8 || proof < 1 ||
-            24L + hash + signature + proof != claim.Length) return false;
-        return rsa.VerifyData(claim.AsSpan(24, hash), claim.AsSpan(24 + hash, signature),
-            HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-    }
-
-    internal static bool Ready(Action<string>? diagnostic = null)
-    {
-        foreach (var location in new[] { StoreLocation.CurrentUser, StoreLocation.LocalMachine })
-        {
-            try
-            {
-                using var store = new X509Store(StoreName.My, location);
-                store.Open(OpenFlags.ReadOnly);
-                foreach (var cert in store.Certificates)
-                    using (cert)
-                        if (Usable(cert, diagnostic)) return true;
-            }
-            catch (CryptographicException) { }
-        }
-        return false;
-    }
-    internal static bool TpmAvailable()
-    {
-        try { using var key = ProbeKey(); key.Delete(); return true; }
-        catch (CryptographicException) { return false; }
-    }
-    private static CngKey ProbeKey() => CngKey.Create(CngAlgorithm.ECDsaP256,
-        "ZenraliaReader.SetupProbe." + Guid.NewGuid().ToString("N"), new CngKeyCreationParameters
-        {
-            Provider = new CngProvider(Provider),
-            ExportPolicy = CngExportPolicies.None,
-            KeyUsage = CngKeyUsages.Signing
-        });
-
-    internal static async Task<int> Prepare(Action<string>? diagnostic = null,
-        CancellationToken token = default)
-    {
-        token.ThrowIfCancellationRequested();
-        if (await Task.Run(() => Ready(diagnostic), token)) return 0;
-        if (!await Task.Run(TpmAvailable, token)) return 10;
-        var sid = System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value;
-        try
-        {
-            var start = new ProcessStartInfo(Environment.ProcessPath!)
-            {
-                UseShellExecute = true, Verb = "runas",
-                WindowStyle = ProcessWindowStyle.Hidden
-            };
-            start.ArgumentList.Add("--enroll-machine");
-            start.ArgumentList.Add(sid);
-            using var child = Process.Start(start) ?? throw new IOException();
-            await child.WaitForExitAsync(token);
-            if (child.ExitCode != 0)
-                diagnostic?.Invoke($"AIK_ENROLL_EXIT_{child.ExitCode:X8}");
-            return child.ExitCode == 0 && Ready(diagnostic) ? 0 :
-                   (child.ExitCode == 0 ? 13 : child.ExitCode);
-        }
-        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
-        {
-            return 11;
-        }
-    }
-    internal static void ValidateSid(string sid)
-    {
-        if (!Regex.IsMatch(sid, @"^(S-1-5-21|S-1-12-1)-\d+-\d+-\d+-\d+$"))
-            throw new UnauthorizedAccessException();
-        _ = new SecurityIdentifier(sid);
-    }
-
-    internal static int Enroll(string sid)
-    {
-        ValidateSid(sid);
-        if (!new WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent())
-            .IsInRole(WindowsBuiltInRole.Administrator)) return 14;
-        using var mutex = new Mutex(false, @"Global\ZenraliaReader.AIK.Provision.v1");
-        var hasLock = false;
-        try
-        {
-            try { hasLock = mutex.WaitOne(TimeSpan.FromSeconds(5)); }
-            catch (AbandonedMutexException) { hasLock = true; }
-            if (!hasLock) return 15;
-            using var key = OpenOrCreate();
-            X509Certificate2? cert = null;
-            try { cert = ReadCertificate(key); } catch (CryptographicException) { }
-            try
-            {
-                if (cert == null || !Usable(cert))
-                {
-                    cert?.Dispose();
-                    cert = null;
-                    var code = 12;
-                    for (var attempt = 0; attempt < 2; ++attempt)
-                    {
-                        code = Request().GetAwaiter().GetResult();
-                        if (code == 0) break;
-                        if (attempt == 0) Thread.Sleep(1500);
-                    }
-                    if (code != 0) return code;
-                    cert = ReadCertificate(key);
-                    using var chain = new X509Chain();
-                    chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                    chain.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromSeconds(10);
-                    chain.Build(cert);
-                    if (!Usable(cert)) return 13;
-                }
-                GrantRead(key, sid);
-                using var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadWrite);
-                store.Add(cert);
+                using var payload = new BundledPayload();
+                using var document = JsonDocument.Parse(File.ReadAllBytes(payload.Metadata));
+                var release = InstallEngine.Current.Release(document.RootElement);
+                var verified = Path.Combine(payload.Directory, "verified");
+                Console.WriteLine(JsonSerializer.Serialize(new { signature = File.Exists(ReaderUpdatePackage.Extract(payload.Archive, verified, release, SetupKey.PublicKey)), version = release.version, release = release.release, files = Directory.EnumerateFiles(verified).Count(), level = "asInvoker", smartScreen = "on-demand" }));
+                foreach (var path in Directory.EnumerateFiles(verified)) File.Delete(path);
+                Directory.Delete(verified);
                 return 0;
             }
-            finally { cert?.Dispose(); }
+            if (args.Length == 1 && args[0] == "--launch") { InstallEngine.Current.Launch(); return 0; }
+            var asUninstaller = string.Equals(Path.GetFileName(Environment.ProcessPath), "卸载越造阅读器.exe", StringComparison.OrdinalIgnoreCase);
+            if ((args.Length == 1 && args[0] == "--uninstall") || (args.Length == 0 && asUninstaller))
+            {
+                if (MessageBox.Show("卸载越造阅读器？账号记录、笔记、阅读进度及设备凭证将保留。", "卸载越造阅读器", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return 0;
+                var target = asUninstaller ? InstallEngine.At(Path.GetDirectoryName(Environment.ProcessPath)!) : InstallEngine.Current;
+                target.CheckTarget();
+                var staging = Path.Combine(Path.GetTempPath(), "ZenraliaUninstall-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(staging);
+                var helper = Path.Combine(staging, "DorvoRa.exe");
+                File.Copy(Environment.ProcessPath!, helper);
+                var info = new ProcessStartInfo(helper) { UseShellExecute = false };
+                info.ArgumentList.Add("--remove-installed");
+                info.ArgumentList.Add(Environment.ProcessId.ToString());
+                info.ArgumentList.Add(target.Root);
+                Process.Start(info)?.Dispose();
+                return 0;
+            }
+            if (args.Length == 3 && args[0] == "--remove-installed" && int.TryParse(args[1], out var process))
+            {
+                try { using (var waiting = Process.GetProcessById(process)) if (!waiting.WaitForExit(10000)) throw new IOException(); }
+                catch (ArgumentException) { }
+                var target = InstallEngine.At(args[2]);
+                target.Remove();
+                RemoveRegistration(target.Root);
+                MessageBox.Show("阅读器已卸载，个人数据已保留。", "越造阅读器");
+                return 0;
+            }
+            if (args.Length > 1 || (args.Length == 1 && args[0] != "--install")) return 2;
+            ReaderJourney.Begin("installer", "https://reader-origin.example/", "", "");
+            ReaderJourney.Record("installer_open");
+            Application.Run(new InstallForm());
+            return 0;
         }
-        catch (CryptographicException ex) { return ex.HResult != 0 ? ex.HResult : 13; }
-        finally { if (hasLock) mutex.ReleaseMutex(); }
-    }
-    private static CngKey OpenOrCreate()
-    {
-        var provider = new CngProvider(Provider);
-        if (CngKey.Exists(KeyName, provider, CngKeyOpenOptions.MachineKey))
-            return CngKey.Open(KeyName, provider, CngKeyOpenOptions.MachineKey);
-        var parameters = new CngKeyCreationParameters
+        catch
         {
-            Provider = provider,
-            KeyCreationOptions = CngKeyCreationOptions.MachineKey,
-            KeyUsage = CngKeyUsages.Signing,
-            ExportPolicy = CngExportPolicies.None
-        };
-        parameters.Parameters.Add(new CngProperty("Length", BitConverter.GetBytes(2048),
-            CngPropertyOptions.None));
-        parameters.Parameters.Add(new CngProperty("PCP_KEY_USAGE_POLICY",
-            BitConverter.GetBytes(0x00000008), CngPropertyOptions.None));
-        parameters.Parameters.Add(new CngProperty("PCP_RSA_SCHEME_HASH_ALG",
-            BitConverter.GetBytes(0x0000000B), CngPropertyOptions.None));
-        return CngKey.Create(CngAlgorithm.Rsa, KeyName, parameters);
+            if (args.Length == 1 && args[0] == "--verify-package") { Console.Error.WriteLine("PACKAGE_VERIFICATION_FAILED"); return 1; }
+            MessageBox.Show("操作未完成，原有记录已保留。请关闭阅读器后重试，或联系管理员。", "越造阅读器", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return 1;
+        }
     }
-    private static X509Certificate2 ReadCertificate(CngKey key)
+    internal static void Register(InstallEngine engine, string helper, string version)
     {
-        using var public509 = new X509Certificate2(key.GetProperty(
-            "SmartCardKeyCertificate", CngPropertyOptions.None).GetValue());
-        using var rsa = new RSACng(key);
-        return public509.CopyWithPrivateKey(rsa);
+        using var key = Registry.CurrentUser.CreateSubKey(UninstallKey)!;
+        key.SetValue("DisplayName", "越造阅读器");
+        key.SetValue("DisplayVersion", version);
+        key.SetValue("Publisher", "elvania");
+        key.SetValue("InstallLocation", engine.Root);
+        key.SetValue("UninstallString", "\"" + engine.Uninstaller + "\" --uninstall");
+        key.SetValue("DisplayIcon", helper);
+        key.SetValue("NoModify", 1);
+        key.SetValue("NoRepair", 1);
+        Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "越造阅读器.lnk"), helper);
+        var groupPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "越造阅读器");
+        Directory.CreateDirectory(groupPath);
+        Shortcut(Path.Combine(groupPath, "越造阅读器.lnk"), helper);
     }
-    private static async Task<int> Request()
+    private static void Shortcut(string file, string target)
     {
-        var path = Path.Combine(Environment.GetFolderPath(
-            Environment.SpecialFolder.System), "certreq.exe");
-        var start = new ProcessStartInfo(path)
-        {
-            UseShellExecute = false, CreateNoWindow = true,
-            RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        foreach (var argument in new[] { "-enrollaik", "-q", "-machine", "-config", "", KeyName })
-            start.ArgumentList.Add(argument);
-        using var process = Process.Start(start) ?? throw new IOException();
-        var stdout = process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
-        var stderr = process.StandardError.BaseStream.CopyToAsync(Stream.Null);
-        using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+        var shellType = Type.GetTypeFromProgID("WScript.Shell")!;
+        dynamic shell = Activator.CreateInstance(shellType)!;
         try
         {
-            await process.WaitForExitAsync(timeout.Token);
-            await Task.WhenAll(stdout, stderr);
-            return process.ExitCode;
+            dynamic link = shell.CreateShortcut(file);
+            try
+            {
+                link.TargetPath = target;
+                link.Arguments = "--launch";
+                link.WorkingDirectory = Path.GetDirectoryName(target);
+                link.Description = "越造阅读器";
+                link.IconLocation = target + ",0";
+                link.Save();
+            }
+            finally { Marshal.FinalReleaseComObject(link); }
         }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(); } catch { }
-            return 12;
-        }
+        finally { Marshal.FinalReleaseComObject(shell); }
     }
-    internal static void GrantRead(CngKey key, string sid)
+    private static void RemoveRegistration(string root)
     {
-        ValidateSid(sid);
-        if (key.KeyName != KeyName || key.Provider?.Provider != Provider ||
-            !key.IsMachineKey) throw new UnauthorizedAccessException();
-        var file = Path.GetFullPath(key.UniqueName);
-        var root = Path.Combine(Environment.GetFolderPath(
-            Environment.SpecialFolder.CommonApplicationData), "Microsoft", "Crypto", "PCPKSP");
-        if (!file.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
-            !Regex.IsMatch(Path.GetFileName(file), @"^[a-fA-F0-9]{40}\.PCPKEY$"))
-            throw new UnauthorizedAccessException();
-        for (var item = file; item != null; item = Path.GetDirectoryName(item))
+        using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey))
         {
-            if ((File.Exists(item) || Directory.Exists(item)) &&
-                (File.GetAttributes(item) & FileAttributes.ReparsePoint) != 0)
-                throw new IOException("设备保护密钥路径包含链接。");
+            if (!string.Equals(key?.GetValue("InstallLocation") as string, root, StringComparison.OrdinalIgnoreCase)) return;
         }
-        var info = new FileInfo(file);
-        var acl = info.GetAccessControl();
-        acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-            new SecurityIdentifier(sid), System.Security.AccessControl.FileSystemRights.Read,
-            System.Security.AccessControl.AccessControlType.Allow));
-        info.SetAccessControl(acl);
+        Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false);
+        File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "越造阅读器.lnk"));
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "越造阅读器");
+        File.Delete(Path.Combine(path, "越造阅读器.lnk"));
+        if (Directory.Exists(path) && !Directory.EnumerateFileSystemEntries(path).Any()) Directory.Delete(path);
     }
+}
+
+internal sealed class BundledPayload : IDisposable
+{
+    internal string Directory { get; } = Path.Combine(Path.GetTempPath(), "ZenraliaInstall-" + Guid.NewGuid().ToString("N"));
+    internal string Archive => Path.Combine(Directory, "reader.zip");
+    internal string Metadata => Path.Combine(Directory, "release.json");
+    internal BundledPayload()
+    {
+        System.IO.Directory.CreateDirectory(Directory);
+        try
+        {
+            foreach (var item in new[] { ("Reader.package.zip", "reader.zip"), ("Reader.release.json", "release.json") })
+            {
+                using var source = typeof(Program).Assembly.GetManifestResourceStream(item.Item1) ?? throw new InvalidDataException();
+                using var target = new FileStream(Path.Combine(Directory, item.Item2), FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                source.CopyTo(target);
+            }
+        }
+        catch { Dispose(); throw; }
+    }
+    public void Dispose()
+    {
+        foreach (var name in new[] { "reader.zip", "release.json" }) File.Delete(Path.Combine(Directory, name));
+        if (!System.IO.Directory.EnumerateFileSystemEntries(Directory).Any()) System.IO.Directory.Delete(Directory);
+    }
+}
+internal static class RuntimePreparation
+{
+    private static bool Installed()
+    {
+        try { return !string.IsNullOrEmpty(Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString()); }
+        catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException) { return false; }
+    }
+    internal static async Task Ensure(Action<string> status, CancellationToken token)
+    {
+        using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
+        await ReaderRuntimeSetup.Ensure(Installed, async ct =>
+        {
+            var root = Path.Combine(Path.GetTempPath(), "ZenraliaWebView2-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            var setup = Path.Combine(root, "MicrosoftEdgeWebview2Setup.exe");
+            await ReaderDownloads.Download(client, new Uri("https://go.microsoft.com/fwlink/p/?LinkId=2124703"), setup, 16L * 1024 * 1024, null, ct);
+            return setup;
+        }, TrustedMicrosoft, async (setup, ct) =>
+        {
+            using var child = Process.Start(new ProcessStartInfo(setup, "/silent /install") { UseShellExecute = false, CreateNoWindow = true }) ?? throw new IOException("无法启动微软组件安装。");
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(TimeSpan.FromMinutes(5));
+            await child.WaitForExitAsync(timeout.Token);
+        }, status, token);
+    }
+    internal static bool TrustedMicrosoft(string file)
+    {
+        var path = Marshal.StringToCoTaskMemUni(file);
+        var filePointer = Marshal.AllocHGlobal(Marshal.SizeOf<TrustFile>());
+        var action = new Guid("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
+        var data = new TrustData
+        {
+            Size = (uint)Marshal.SizeOf<TrustData>(),
+            UI = 2,
+            Choice = 1,
+            File = filePointer,
+            State = 1,
+            Flags = 4112
+        };
+        try
+        {
+            Marshal.StructureToPtr(new TrustFile { Size = (uint)Marshal.SizeOf<TrustFile>(), Path = path }, filePointer, false);
+            if (WinVerifyTrust(new IntPtr(-1), ref action, ref data) != 0) return false;
+            using var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(file));
+            return certificate.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false) == "Microsoft Corporation";
+        }
+        catch { return false; }
+        finally
+        {
+            data.State = 2;
+            WinVerifyTrust(new IntPtr(-1), ref action, ref data);
+            Marshal.FreeHGlobal(filePointer);
+            Marshal.FreeCoTaskMem(path);
+        }
+    }
+    [DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust", ExactSpelling = true)] private static extern int WinVerifyTrust(IntPtr window, [In] ref Guid action, ref TrustData data);
+    [StructLayout(LayoutKind.Sequential)] private struct TrustData
+    {
+        public uint Size; public IntPtr Policy; public IntPtr Sip; public uint UI; public uint Revocation; public uint Choice; public IntPtr File;
+        public uint State; public IntPtr StateData; public IntPtr Url; public uint Flags; public uint Context; public IntPtr Signature;
+    }
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] private struct TrustFile
+    {
+        public uint Size; public IntPtr Path; public IntPtr Handle; public IntPtr Subject;
+    }
+}
+internal static class SetupKey
+{
+    public const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEbbVNdS/tHqt/trA9Yt3usKccNNX/vmUOdzuLJW6YQZ8AuyCWr+P8oj3MqkgrfIc1DuSn8eapmZsca2Bs4s67Mg==";
 }
