@@ -1,5 +1,5 @@
 'use strict';
-// Main shell. Messages go to the reader's Desktop() as {action, seq, ...}; answers come back as
+// Main shell. Messages go to the reader's HandleDesktopCommand() as {action, seq, ...}; answers come back as
 // message events: the state object (state: "state"), results paired by seq, and events by type.
 (function () {
   var web = window.chrome.webview;
