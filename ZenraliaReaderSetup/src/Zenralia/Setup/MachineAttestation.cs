@@ -222,10 +222,10 @@ internal static class MachineAttestation
     }
     private static X509Certificate2 ReadCertificate(CngKey key)
     {
-        using var public509 = new X509Certificate2(key.GetProperty(
+        using var publicCertificate = new X509Certificate2(key.GetProperty(
             "SmartCardKeyCertificate", CngPropertyOptions.None).GetValue());
         using var rsa = new RSACng(key);
-        return public509.CopyWithPrivateKey(rsa);
+        return publicCertificate.CopyWithPrivateKey(rsa);
     }
     private static async Task<int> Request()
     {
