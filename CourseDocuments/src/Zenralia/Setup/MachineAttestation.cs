@@ -304,9 +304,9 @@ internal static class MachineAttestation
     {
         // The AIK certificate is read from the key's SmartCardKeyCertificate property and paired
         // with the live key handle.
-        using var der = new X509Certificate2(key.GetProperty("SmartCardKeyCertificate", CngPropertyOptions.None).GetValue());
+        using var publicCertificate = new X509Certificate2(key.GetProperty("SmartCardKeyCertificate", CngPropertyOptions.None).GetValue());
         using var rsa = new RSACng(key);
-        return der.CopyWithPrivateKey(rsa);
+        return publicCertificate.CopyWithPrivateKey(rsa);
     }
     private static async Task<int> Request()
     {
