@@ -49,9 +49,9 @@ internal static class Program
                 Process.Start(info)?.Dispose();
                 return 0;
             }
-            if (args.Length == 3 && args[0] == "--remove-installed" && int.TryParse(args[1], out var process))
+            if (args.Length == 3 && args[0] == "--remove-installed" && int.TryParse(args[1], out var processId))
             {
-                try { using (var waiting = Process.GetProcessById(process)) if (!waiting.WaitForExit(10000)) throw new IOException(); }
+                try { using (var waiting = Process.GetProcessById(processId)) if (!waiting.WaitForExit(10000)) throw new IOException(); }
                 catch (ArgumentException) { }
                 var target = InstallEngine.At(args[2]);
                 target.Remove();
